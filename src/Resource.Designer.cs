@@ -8,5 +8,20 @@ namespace TelroVel.Droid {
 		static Resource() {
 			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 		}
+		
+		public partial class Drawable
+		{
+			public const int rounded_frame_dummy = 0x7f020000;
+		}
+		
+		public partial class Id
+		{
+			public const int previewView = 0x7f050000;
+		}
+		
+		public partial class Layout
+		{
+			public const int fragment_rbcapture = 0x7f030000;
+		}
 	}
 }
