@@ -21,7 +21,7 @@ using TelroVel.Interfaces;
 
 namespace TelroVel.Droid
 {
-    [Activity(Label = "TelroVel",
+    [Activity(Label = "TelroVel", MainLauncher = true,
               Icon = "@mipmap/icon",
               Theme = "@style/MainTheme",
               ScreenOrientation = ScreenOrientation.Portrait,
@@ -75,6 +75,8 @@ namespace TelroVel.Droid
                 Xamarin.Forms.Forms.Init(this, savedInstanceState);
 
             Xamarin.FormsGoogleMaps.Init(this, savedInstanceState);
+
+            new Xamarin.CommunityToolkit.Initializer.XCTInitCaller().CallInit();
 
             CustomRenderers.TintedImageRenderer.Init();
 

@@ -12,6 +12,7 @@ namespace TelroVel.Droid {
 		public partial class Drawable
 		{
 			public const int rounded_frame_dummy = 0x7f020000;
+			public const int logo = 0x7f020001;
 		}
 		
 		public partial class Id

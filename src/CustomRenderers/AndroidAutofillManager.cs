@@ -6,6 +6,7 @@ using AndroidX.AppCompat.App;
 using TelroVel.Helpers;
 using Xamarin.Essentials;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TelroVel.Droid.CustomRenderers.AndroidAutofillManager))]
 namespace TelroVel.Droid.CustomRenderers
 {
 	public class AndroidAutofillManager : IAndroidAutofillManager

@@ -12,6 +12,7 @@ using TelroVel.Droid.CustomRenderers;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Editor), typeof(CustomEditorRenderer))]
 namespace TelroVel.Droid.CustomRenderers
 {
     /// <summary>

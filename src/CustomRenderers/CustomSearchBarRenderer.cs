@@ -7,6 +7,7 @@ using TelroVel.Droid.CustomRenderers;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(SearchBar), typeof(CustomSearchBarRenderer))]
 namespace TelroVel.Droid.CustomRenderers
 {
     public class CustomSearchBarRenderer : SearchBarRenderer

@@ -11,6 +11,7 @@ using TelroVel.Droid.CustomRenderers;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(TelroVel.CustomControls.NormalPicker), typeof(NormalPickrRenderer))]
 namespace TelroVel.Droid.CustomRenderers
 {
     /// <summary>

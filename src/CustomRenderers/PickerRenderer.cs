@@ -4,7 +4,7 @@ using TelroVel.Droid.CustomRenderers;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
-[assembly: ExportRenderer(typeof(Xamarin.Forms.Picker), typeof(PickerRenderer))]
+[assembly: ExportRenderer(typeof(Xamarin.Forms.Picker), typeof(TelroVel.Droid.CustomRenderers.PickerRenderer))]
 namespace TelroVel.Droid.CustomRenderers
 {
     /// <summary>

@@ -87,9 +87,9 @@ namespace TelroVel.Droid.CustomRenderers
                         leftTopRadius = rightTopRadius = radius2;
                         break;
                 }
-                // SetCornerRadii takes eight values, an x and y radius per corner; each corner
-                // gets its value twice so it is rounded evenly.
-                float[] arr = { leftBottomRadius, leftBottomRadius, leftTopRadius, leftTopRadius, rightTopRadius, rightTopRadius, rightBottomRadius, rightBottomRadius };
+                // SetCornerRadii takes eight values, an x and y radius per corner from top-left
+                // clockwise; each corner gets its value twice so it is rounded evenly.
+                float[] arr = { leftTopRadius, leftTopRadius, rightTopRadius, rightTopRadius, rightBottomRadius, rightBottomRadius, leftBottomRadius, leftBottomRadius };
                 shape.SetCornerRadii(arr);
             }
             this.Background = background;

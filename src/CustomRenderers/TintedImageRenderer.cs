@@ -8,6 +8,7 @@ using ImageView = Android.Widget.ImageView;
 using System.ComponentModel;
 using System;
 
+[assembly: ExportRenderer(typeof(TintedImage), typeof(TintedImageRenderer))]
 namespace TelroVel.Droid.CustomRenderers
 {
     /// <summary>

@@ -3,6 +3,8 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ResolutionGroupName("TelroVel")]
+[assembly: ExportEffect(typeof(TelroVel.Droid.Effects.ButtonNoAllCapsEffect), nameof(TelroVel.Droid.Effects.ButtonNoAllCapsEffect))]
 namespace TelroVel.Droid.Effects
 {
     /// <summary>

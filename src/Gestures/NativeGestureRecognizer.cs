@@ -4,6 +4,7 @@ using Xamarin.Forms;
 using Android.Views;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TelroVel.Droid.Gestures.NativeGestureRecognizer))]
 namespace TelroVel.Droid.Gestures
 {
     /// <summary>

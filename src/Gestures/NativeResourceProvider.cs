@@ -2,6 +2,7 @@ using Android.App;
 using TelroVel.Gestures;
 using Android.Widget;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TelroVel.Droid.Gestures.NativeResourceProvider))]
 namespace TelroVel.Droid.Gestures
 {
     public class NativeResourceProvider : INativeResourceProvider

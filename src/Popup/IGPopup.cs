@@ -10,6 +10,7 @@ using TelroVel.Droid.Gestures;
 using Application = Android.App.Application;
 using View = Xamarin.Forms.View;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TelroVel.Droid.Popup.IGPopup))]
 namespace TelroVel.Droid.Popup
 {
     /// <summary>

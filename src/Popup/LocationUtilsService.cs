@@ -4,8 +4,8 @@ using Xamarin.Forms;
 using Android.Content;
 using TelroVel.Droid.Gestures;
 using Xamarin.Forms.Platform.Android;
-using IServiceProvider = Xamarin.Forms.IServiceProvider;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TelroVel.Droid.Popup.LocationUtilsService))]
 namespace TelroVel.Droid.Popup
 {
     public class LocationUtilsService : ILocationUtilsService

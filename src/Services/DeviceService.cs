@@ -16,6 +16,7 @@ using SkiaSharp.Views.Android;
 using Platform = Xamarin.Essentials.Platform;
 using Uri = Android.Net.Uri;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TelroVel.Droid.Services.DeviceService))]
 namespace TelroVel.Droid.Services
 {
     /// <summary>

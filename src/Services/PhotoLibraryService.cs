@@ -7,6 +7,7 @@ using Android;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
+using Android.Content.Res;
 using Android.Database;
 using Android.Media;
 using Android.Net;
@@ -14,7 +15,6 @@ using Android.Provider;
 using AndroidX.Core.App;
 using AndroidX.Core.Content;
 using TelroVel.CustomControls.Modal;
-using TelroVel.Droid.Helper;
 using TelroVel.Helpers;
 using TelroVel.Interfaces;
 using TelroVel.Popups;
@@ -24,6 +24,8 @@ using Xamarin.Essentials;
 using Environment = Android.OS.Environment;
 using Path = System.IO.Path;
 using Uri = Android.Net.Uri;
+
+[assembly: Xamarin.Forms.Dependency(typeof(TelroVel.Droid.Services.PhotoLibraryService))]
 
 namespace TelroVel.Droid.Services
 {
@@ -195,8 +197,9 @@ namespace TelroVel.Droid.Services
                     }
                     catch (OperationCanceledException)
                     {
-                        // Clean up if cancelled
+                        // Clean up if cancelled, and pass the cancellation on so no result is returned
                         File.Delete(writeToFileName);
+                        throw;
                     }
                     finally
                     {
@@ -217,7 +220,8 @@ namespace TelroVel.Droid.Services
 	        }
 	        catch (OperationCanceledException)
 	        {
-		        // Reached if the token is cancelled before Task.Run starts the copy.
+		        // Reached when the copy is cancelled from the popup, before or during the copy.
+		        ModalPopupHelper.HidePopup("ProgressPopupView");
 		        return null;
 	        }
         }

@@ -6,6 +6,7 @@ using Android.OS.Storage;
 using TelroVel.Services.Storage;
 using MainActivity = TelroVel.Droid.MainActivity;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TelroVel.Droid.Services.StorageInfoService))]
 namespace TelroVel.Droid.Services
 {
     /// <summary>

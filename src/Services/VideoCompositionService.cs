@@ -12,6 +12,7 @@ using Telrovel.Droid.Services;
 using TelroVel.Services.Video;
 using SkiaSharp;
 
+[assembly: Xamarin.Forms.Dependency(typeof(VideoCompositionService))]
 namespace Telrovel.Droid.Services {
 	/// <summary>
 	/// One instance drives a single composition at a time: per-run state lives in fields, and the

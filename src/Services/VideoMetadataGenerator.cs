@@ -7,6 +7,7 @@ using Android.Media;
 using Android.Runtime;
 using TelroVel.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TelroVel.Droid.Services.VideoMetadataGenerator))]
 namespace TelroVel.Droid.Services
 {
     /// <summary>
@@ -165,10 +166,9 @@ namespace TelroVel.Droid.Services
             retriever.Close();
             retriever.Dispose();
 
-            // When no frame is found this returns a null Task instead of a Task holding null, so
-            // awaiting the result throws.
+            // When no frame is found this returns a Task holding null.
             if (bitmap is null)
-                return null;
+                return Task.FromResult<Stream>(null);
 
             var memoryStream = new MemoryStream();
             bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, memoryStream);

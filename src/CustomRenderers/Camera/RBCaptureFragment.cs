@@ -131,6 +131,7 @@ namespace TelroVel.Droid.CustomRenderers.Camera
         {
             float x = e.Event.GetX(0);
             float y = e.Event.GetY(0);
+            ChangeFocus(x, y);
         }
 
         /**
@@ -461,15 +462,13 @@ namespace TelroVel.Droid.CustomRenderers.Camera
                             // 0.0167 s, so resultingFps below is 60.
                             double fps = (double)map.GetOutputMinFrameDuration(Java.Lang.Class.FromType(typeof(SurfaceTexture)), resSize) / (double)1e+09;
                             int resultingFps = (int)(fps > 0.0 ? 1.0 / fps : 0.0);
-                            List<RBRange<int>> fpsRange = new List<RBRange<int>>();
+                            // A quality is offered only at the frame-rate ranges it reaches.
                             foreach (Android.Util.Range? fpsRangeItem in desiredFps)
                             {
                                 if (resultingFps >= (int)fpsRangeItem.Upper)
                                 {
-                                    fpsRange.Add(new RBRange<int>((int)fpsRangeItem.Lower, (int)fpsRangeItem.Upper));
+                                    compatibleQualities.Add(new CameraQuality(GetFormsResolution(quality), new RBRange<int>((int)fpsRangeItem.Lower, (int)fpsRangeItem.Upper)));
                                 }
-
-                                compatibleQualities.Add(new CameraQuality(GetFormsResolution(quality), new RBRange<int>((int)fpsRangeItem.Lower, (int)fpsRangeItem.Upper)));
                             }
                         }
 

@@ -8,6 +8,7 @@ using TelroVel.CustomControls.Camera;
 using TelroVel.Views.Video;
 using TelroVel.Droid.Services;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(TelroVel.Views.Video.RBCaptureView), typeof(TelroVel.Droid.CustomRenderers.Camera.RBCaptureViewRenderer))]
 namespace TelroVel.Droid.CustomRenderers.Camera
 {
     /// <summary>
@@ -47,10 +48,6 @@ namespace TelroVel.Droid.CustomRenderers.Camera
 
             if (e.NewElement != null)
             {
-                // Guarantees an initial Id
-                this.EnsureId();
-                // The container needs a view Id before the fragment transaction, since Add places
-                // the fragment into the view with Control.Id.
                 this.SetElevation(e.NewElement);
 
                 captureFragment = new RBCaptureFragment(this);
@@ -59,6 +56,9 @@ namespace TelroVel.Droid.CustomRenderers.Camera
                 captureFragment.SetIsAudioEnabled(e.NewElement.IsAudioEnabled);
 
                 SetNativeControl(new AndroidX.Fragment.App.FragmentContainerView(Context));
+                // The container needs a view Id before the fragment transaction, since Add places
+                // the fragment into the view with Control.Id.
+                Control.EnsureId();
                 e.NewElement.Renderer = this;
 
                 // Need to use SupportFragmentManager in order to handle xamarin.forms

@@ -9,6 +9,7 @@ using Xamarin.Forms.Internals;
 using TelroVel.Services.Storage;
 using TelroVel.Services.Video;
 
+[assembly: Xamarin.Forms.Dependency(typeof(TelroVel.Droid.Services.Video.VideoJoinService))]
 namespace TelroVel.Droid.Services.Video
 {
 	/// <summary>
@@ -109,10 +110,11 @@ namespace TelroVel.Droid.Services.Video
 			ByteBuffer inputBuffer = null;
 			var bufferInfo = new MediaCodec.BufferInfo();
 			long timeOffsetUs = 0;
+			// Also tells whether the muxer started: Stop throws on a muxer that never started.
+			var firstFileCompleted = false;
 
 			try
 			{
-				var firstFileCompleted = false;
 				float totalDuration;
 				totalDuration = 0;
 
@@ -277,7 +279,7 @@ namespace TelroVel.Droid.Services.Video
 			}
 			catch (OperationCanceledException)
 			{
-				muxer?.Stop();
+				if (firstFileCompleted) muxer?.Stop();
 				muxer?.Release();
 				muxer = null;
 
@@ -290,7 +292,7 @@ namespace TelroVel.Droid.Services.Video
 			{
 				Microsoft.AppCenter.Crashes.Crashes.TrackError(e);
 
-				muxer?.Stop();
+				if (firstFileCompleted) muxer?.Stop();
 				muxer?.Release();
 				muxer = null;
 
@@ -305,7 +307,7 @@ namespace TelroVel.Droid.Services.Video
 			{
 				// Stop and release happen here too, so all exits close the muxer and free the
 				// native buffers and extractor.
-				muxer?.Stop();
+				if (firstFileCompleted) muxer?.Stop();
 				muxer?.Release();
 				muxer = null;
 

@@ -1,0 +1,9 @@
+namespace TelroVel.CustomControls.Video
+{
+    public enum VideoStatus
+    {
+        NotReady,
+        Playing,
+        Paused
+    }
+}

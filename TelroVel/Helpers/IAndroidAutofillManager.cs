@@ -1,0 +1,10 @@
+namespace TelroVel.Helpers
+{
+    /// <summary>
+    /// Ends the platform's autofill session so entered login details can be saved.
+    /// </summary>
+    public interface IAndroidAutofillManager
+    {
+        void Commit();
+    }
+}

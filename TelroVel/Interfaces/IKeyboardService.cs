@@ -1,0 +1,6 @@
+namespace TelroVel.Interfaces
+{
+    public interface IKeyboardService
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace TelroVel.Services.Storage
+{
+    public interface IStorageInfoService
+    {
+        long GetAvailableSpace();
+        string GetVideoStorageFolder();
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for Android.Graphics.Drawables.ColorDrawable: a drawable of one color.
+namespace Android.Graphics.Drawables
+{
+    public partial class ColorDrawable : Drawable
+    {
+        public ColorDrawable(Color color) { Color = color; }
+        public Color Color { get; }
+    }
+}
