@@ -1,7 +1,5 @@
 // Stand-in for Android.Media.MediaPlayer (+listeners), MediaError, MediaPlayerSeekMode and PlaybackParams: a plain player that reads the clip's duration and moves its position with the clock.
 using System;
-using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -89,13 +87,11 @@ namespace Android.Media
             }));
         }
 
+        // The duration from the same MP4 reader MediaMetadataRetriever uses; null for a file it can't read.
         static int? ProbeDuration(string path)
         {
-            if (!File.Exists(path)) return null;
-            using var p = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{path}\"") { RedirectStandardOutput = true });
-            var output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return p.ExitCode == 0 && double.TryParse(output, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) ? (int)Math.Round(s * 1000) : null;
+            try { return (int)(new Mp4File(path).DurationUs / 1000); }
+            catch (System.Exception e) when (e is IOException || e is InvalidDataException || e is UnauthorizedAccessException) { return null; }
         }
 
         internal void Start()
