@@ -116,7 +116,7 @@ namespace Android.Content.Res
             defPackage == "android" && defType == "dimen" && name == "status_bar_height" ? StatusBarHeight : 0;
 
         public virtual int GetDimensionPixelSize(int id) =>
-            id == StatusBarHeight ? (int)(24 * Stubs.Host.Density + 0.5f) : throw new Java.Lang.RuntimeException("Resource ID #0x" + id.ToString("x"));
+            id == StatusBarHeight ? Stubs.Host.StatusBarPixels : throw new Java.Lang.RuntimeException("Resource ID #0x" + id.ToString("x"));
 
         public sealed partial class Theme : Java.Lang.Object
         {

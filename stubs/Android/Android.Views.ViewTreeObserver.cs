@@ -30,7 +30,7 @@ namespace Android.Views
         public void GetWindowVisibleDisplayFrame(Android.Graphics.Rect outRect)
         {
             outRect.Left = 0;
-            outRect.Top = (int)(24 * Stubs.Host.Density + 0.5f);
+            outRect.Top = Stubs.Host.StatusBarPixels;
             outRect.Right = Stubs.Host.WidthPixels;
             outRect.Bottom = Stubs.Host.HeightPixels - Stubs.Host.KeyboardHeight;
         }

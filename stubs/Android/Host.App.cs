@@ -20,6 +20,8 @@ namespace Stubs
         public static string PackageName { get; set; } = "com.telrovel.app";
         public static float Density { get; set; } = 2.75f;
         public static int HeightPixels { get; set; } = 2400;
+        /// <summary>The status bar's height: 24 dp.</summary>
+        internal static int StatusBarPixels => (int)(24 * Density + 0.5f);
 
         public static Application Application { get; private set; }
         public static readonly ConcurrentQueue<Intent> StartedActivities = new ConcurrentQueue<Intent>();

@@ -260,7 +260,7 @@ namespace Xamarin.Forms.Platform.Android
         public static void SetElevation(this AView view, VisualElement element)
         {
             var elevation = PlatformConfiguration.AndroidSpecific.VisualElement.GetElevation(element);
-            if (elevation.HasValue) view.Elevation = elevation.Value * view.Context.Resources.DisplayMetrics.Density;
+            if (elevation.HasValue) view.Elevation = view.Context.ToPixels(elevation.Value);
         }
     }
 }
