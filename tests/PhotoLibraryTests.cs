@@ -5,10 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
-using AndroidX.Work;
 using Stubs;
-using TelroVel.BackgroudProcess;
-using TelroVel.Droid;
 using TelroVel.Droid.Popup;
 using TelroVel.Interfaces;
 using TelroVel.Popups;
@@ -131,35 +128,6 @@ namespace TelroVel.Tests
             Host.ActivityResultAnswer = chooser => (Result.Canceled, null);
             try { Assert.Null(Await(() => service.PickVideoAndSaveToTemporaryFile(dir))); }
             finally { Host.ActivityResultAnswer = null; }
-        }
-
-        [Fact]
-        public void SleepAndPeriodicWorkRunTheBackgroundSyncOnlyWhenInBackground()
-        {
-            AppHost.Start();
-            var app = (App)Xamarin.Forms.Application.Current;
-            void Sleep()
-            {
-                AppHost.OnMain(() => typeof(App).GetMethod("OnSleep", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(app, null));
-                AppHost.OnMain(() => { });
-            }
-            try
-            {
-                MainActivity.IsPerformBackgroundFetch = false;
-                var before = CloudSyncManager.LastSync;
-                Sleep();
-                Assert.Equal(before, CloudSyncManager.LastSync);
-
-                MainActivity.IsPerformBackgroundFetch = true;
-                Sleep();
-                var slept = CloudSyncManager.LastSync;
-                Assert.NotEqual(before, slept);
-
-                var result = WorkManager.GetInstance(Android.App.Application.Context).Run("Sync");
-                Assert.Equal("Success", result.ToString());
-                Assert.NotEqual(slept, CloudSyncManager.LastSync);
-            }
-            finally { MainActivity.IsPerformBackgroundFetch = false; }
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Linq;
 using Android.Content;
 using AndroidX.Work;
 using Stubs;
-using TelroVel.BackgroudProcess.Messages;
+using TelroVel.BackgroudProcess;
 using TelroVel.Droid;
 using TelroVel.Interfaces;
 using Xamarin.Forms;
@@ -46,15 +46,24 @@ namespace TelroVel.Tests
         }
 
         [Fact]
-        public void StartSyncMessageStartsTheSyncService()
+        public void StoppingTheActivitySyncsInTheBackgroundAndSoDoesThePeriodicWork()
         {
-            AppHost.Start();
-            var before = Host.StartedServices.Count;
+            var activity = AppHost.Start();
+            var services = Host.StartedServices.Count;
+            var before = CloudSyncManager.LastSync;
 
-            AppHost.OnMain(() => MessagingCenter.Send(new StartSyncInBackgroundOnAppSleepMessage(), "StartSync"));
+            Host.Stop(activity);
+            AppHost.OnMain(() => { });
 
-            var started = Host.StartedServices.Skip(before).Single();
+            var started = Host.StartedServices.Skip(services).Single();
             Assert.Equal(typeof(TelroVel.Droid.Services.TaskManagerService).FullName, started.Component.ClassName);
+            var slept = CloudSyncManager.LastSync;
+            Assert.NotNull(slept);
+            Assert.NotEqual(before, slept);
+
+            var result = WorkManager.GetInstance(Android.App.Application.Context).Run("Sync");
+            Assert.Equal("Success", result.ToString());
+            Assert.NotEqual(slept, CloudSyncManager.LastSync);
         }
 
         [Fact]

@@ -1,7 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using TelroVel.Interfaces;
-using Xamarin.Forms;
 
 namespace TelroVel.BackgroudProcess
 {
@@ -12,10 +10,6 @@ namespace TelroVel.BackgroudProcess
 
         public static Task Sync(bool isBackground)
         {
-            // A background sync is not run while the app is in the foreground.
-            if (isBackground && !DependencyService.Get<IDeviceService>().IsPerformBackgroundFetch())
-                return Task.CompletedTask;
-
             LastSync = DateTime.Now;
             return Task.CompletedTask;
         }

@@ -17,6 +17,7 @@ namespace Android.App
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnStart() { }
         protected virtual void OnResume() { }
+        protected virtual void OnStop() { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) { }
         [Obsolete] public virtual void OnBackPressed() => Finish();
@@ -26,6 +27,7 @@ namespace Android.App
         internal void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
         internal void PerformStart() => OnStart();
         internal void PerformResume() => OnResume();
+        internal void PerformStop() => OnStop();
         internal void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
     }
 

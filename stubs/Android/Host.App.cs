@@ -103,6 +103,8 @@ namespace Stubs
 
         public static void Start(Activity activity) => RunOnMain(activity.PerformStart);
         public static void Resume(Activity activity) => RunOnMain(activity.PerformResume);
+        /// <summary>Stops the activity, as the Home button does.</summary>
+        public static void Stop(Activity activity) => RunOnMain(activity.PerformStop);
 
         /// <summary>Launches an activity as the launcher does: OnCreate, OnStart, OnResume.</summary>
         public static Activity Launch(Type activityType, Intent intent)

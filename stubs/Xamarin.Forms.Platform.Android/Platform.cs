@@ -223,6 +223,12 @@ namespace Xamarin.Forms.Platform.Android
             started = true;
         }
 
+        protected override void OnStop()
+        {
+            base.OnStop();
+            application?.SendSleep();
+        }
+
         void ShowMainPage()
         {
             if (pageRenderer != null)
