@@ -112,6 +112,18 @@ namespace TelroVel.Tests
         }
 
         [Fact]
+        public void ComposeVideo_ClipWithoutAudioAfterOneWithAudio_GivesNoAudioTrack()
+        {
+            var silent = Path.Combine(Dir, "silent.mp4");
+            Run("ffmpeg", $"-v error -i {MakeClip()} -c copy -an -y {silent}");
+
+            Compose(MakeClip(), Path.Combine(Dir, "with-audio.mp4"), (s, t) => { }, CancellationToken.None);
+            var result = Compose(silent, Path.Combine(Dir, "without-audio.mp4"), (s, t) => { }, CancellationToken.None);
+
+            Assert.Equal(new[] { "video" }, Streams(result).Select(s => s.GetProperty("codec_type").GetString()));
+        }
+
+        [Fact]
         public void ComposeVideo_CancelledOrWithoutVideoTrack_GivesNoOutput()
         {
             var dst = Path.Combine(Dir, "cancelled.mp4");

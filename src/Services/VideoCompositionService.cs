@@ -699,6 +699,9 @@ namespace Telrovel.Droid.Services {
 
 			InputVideoTrackIndex = -1;
 			InputAudioTrackIndex = -1;
+			InputAudioFormat = null;
+			OutputAudioFormat = null;
+			OutputMuxerStarted = false;
 			InputFile = null;
 			InputDuration = -1;
 			InputVideoBitrate = 0;
