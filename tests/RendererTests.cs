@@ -35,21 +35,25 @@ namespace TelroVel.Tests
         }
 
         [Fact]
-        public void CustomEntriesGetAutofillAndPlainLook()
+        public void EntriesGetThePlainLookAndCustomEntriesAutofill()
         {
             var password = new CustomEntry { AutoFillHint = CustomEntry.CustomEntryAutofillHint.Password };
             var username = new CustomEntry { AutoFillHint = CustomEntry.CustomEntryAutofillHint.Username };
             var none = new CustomEntry { AutoFillHint = CustomEntry.CustomEntryAutofillHint.None };
-            AppHost.SetPage(new ContentPage { Content = new StackLayout { Children = { password, username, none } } });
+            var plain = new Entry();
+            AppHost.SetPage(new ContentPage { Content = new StackLayout { Children = { password, username, none, plain } } });
 
-            var (p, u, n) = (ControlOf<EditText>(password), ControlOf<EditText>(username), ControlOf<EditText>(none));
+            var (p, u, n, e) = (ControlOf<EditText>(password), ControlOf<EditText>(username), ControlOf<EditText>(none), ControlOf<EditText>(plain));
             Assert.Equal(new[] { ImportantForAutofill.Yes, ImportantForAutofill.Yes }, new[] { p.ImportantForAutofill, u.ImportantForAutofill });
             Assert.Equal(new[] { "password", "username" }, p.GetAutofillHints().Concat(u.GetAutofillHints()));
             Assert.Equal(ImportantForAutofill.No, n.ImportantForAutofill);
             Assert.Null(n.GetAutofillHints());
-            foreach (var control in new[] { p, u, n })
+            Assert.Equal(ImportantForAutofill.Auto, e.ImportantForAutofill);
+            Assert.Null(e.GetAutofillHints());
+            foreach (var control in new[] { p, u, n, e })
             {
                 Assert.Equal(ImeAction.Done, control.ImeOptions);
+                Assert.Equal(GravityFlags.CenterVertical, control.Gravity);
                 Assert.True(control.InputType.HasFlag(Android.Text.InputTypes.TextFlagNoSuggestions));
                 Assert.Equal(Android.Graphics.Color.Transparent.ToArgb(), Assert.IsType<GradientDrawable>(control.Background).FillColor);
             }
