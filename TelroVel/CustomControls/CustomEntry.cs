@@ -19,8 +19,8 @@ namespace TelroVel.CustomControls
 
         public CustomEntryAutofillHint AutoFillHint
         {
-            get => (CustomEntryAutofillHint)GetValue(AutoFillHintProperty);
-            set => SetValue(AutoFillHintProperty, value);
+            get { return (CustomEntryAutofillHint)GetValue(AutoFillHintProperty); }
+            set { SetValue(AutoFillHintProperty, value); }
         }
     }
 }

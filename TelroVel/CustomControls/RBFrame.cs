@@ -47,14 +47,14 @@ namespace TelroVel.CustomControls
 
         public CornerRadiusType CornerType
         {
-            get => (CornerRadiusType)GetValue(CornerTypeProperty);
-            set => SetValue(CornerTypeProperty, value);
+            get { return (CornerRadiusType)GetValue(CornerTypeProperty); }
+            set { SetValue(CornerTypeProperty, value); }
         }
 
         public RBCornerRadiuses CornerRadiuses
         {
-            get => (RBCornerRadiuses)GetValue(CornerRadiusesProperty);
-            set => SetValue(CornerRadiusesProperty, value);
+            get { return (RBCornerRadiuses)GetValue(CornerRadiusesProperty); }
+            set { SetValue(CornerRadiusesProperty, value); }
         }
     }
 }

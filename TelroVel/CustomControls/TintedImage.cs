@@ -12,8 +12,8 @@ namespace TelroVel.CustomControls
 
         public Color TintColor
         {
-            get => (Color)GetValue(TintColorProperty);
-            set => SetValue(TintColorProperty, value);
+            get { return (Color)GetValue(TintColorProperty); }
+            set { SetValue(TintColorProperty, value); }
         }
     }
 }

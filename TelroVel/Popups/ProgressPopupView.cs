@@ -11,10 +11,10 @@ namespace TelroVel.Popups
         public static readonly BindableProperty ProgressEstimatedTimeRemainingTextProperty = BindableProperty.Create(nameof(ProgressEstimatedTimeRemainingText), typeof(string), typeof(ProgressPopupView));
         public static readonly BindableProperty CancelOperationCommandProperty = BindableProperty.Create(nameof(CancelOperationCommand), typeof(ICommand), typeof(ProgressPopupView));
 
-        public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
-        public double Progress { get => (double)GetValue(ProgressProperty); set => SetValue(ProgressProperty, value); }
-        public string ProgressEstimatedTimeRemainingText { get => (string)GetValue(ProgressEstimatedTimeRemainingTextProperty); set => SetValue(ProgressEstimatedTimeRemainingTextProperty, value); }
-        public ICommand CancelOperationCommand { get => (ICommand)GetValue(CancelOperationCommandProperty); set => SetValue(CancelOperationCommandProperty, value); }
+        public string Title { get { return (string)GetValue(TitleProperty); } set { SetValue(TitleProperty, value); } }
+        public double Progress { get { return (double)GetValue(ProgressProperty); } set { SetValue(ProgressProperty, value); } }
+        public string ProgressEstimatedTimeRemainingText { get { return (string)GetValue(ProgressEstimatedTimeRemainingTextProperty); } set { SetValue(ProgressEstimatedTimeRemainingTextProperty, value); } }
+        public ICommand CancelOperationCommand { get { return (ICommand)GetValue(CancelOperationCommandProperty); } set { SetValue(CancelOperationCommandProperty, value); } }
 
         public ProgressPopupView()
         {

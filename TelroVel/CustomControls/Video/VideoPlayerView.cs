@@ -43,54 +43,54 @@ namespace TelroVel.CustomControls.Video
 
         public VideoSource Source
         {
-            get => (VideoSource)GetValue(SourceProperty);
-            set => SetValue(SourceProperty, value);
+            get { return (VideoSource)GetValue(SourceProperty); }
+            set { SetValue(SourceProperty, value); }
         }
 
         public bool AutoPlay
         {
-            get => (bool)GetValue(AutoPlayProperty);
-            set => SetValue(AutoPlayProperty, value);
+            get { return (bool)GetValue(AutoPlayProperty); }
+            set { SetValue(AutoPlayProperty, value); }
         }
 
         public bool AreTransportControlsEnabled
         {
-            get => (bool)GetValue(AreTransportControlsEnabledProperty);
-            set => SetValue(AreTransportControlsEnabledProperty, value);
+            get { return (bool)GetValue(AreTransportControlsEnabledProperty); }
+            set { SetValue(AreTransportControlsEnabledProperty, value); }
         }
 
         public TimeSpan Position
         {
-            get => (TimeSpan)GetValue(PositionProperty);
-            set => SetValue(PositionProperty, value);
+            get { return (TimeSpan)GetValue(PositionProperty); }
+            set { SetValue(PositionProperty, value); }
         }
 
         public float PlaybackSpeed
         {
-            get => (float)GetValue(PlaybackSpeedProperty);
-            set => SetValue(PlaybackSpeedProperty, value);
+            get { return (float)GetValue(PlaybackSpeedProperty); }
+            set { SetValue(PlaybackSpeedProperty, value); }
         }
 
         public bool Loop
         {
-            get => (bool)GetValue(LoopProperty);
-            set => SetValue(LoopProperty, value);
+            get { return (bool)GetValue(LoopProperty); }
+            set { SetValue(LoopProperty, value); }
         }
 
-        public VideoStatus Status => (VideoStatus)GetValue(StatusProperty);
+        public VideoStatus Status { get { return (VideoStatus)GetValue(StatusProperty); } }
 
-        public TimeSpan Duration => (TimeSpan)GetValue(DurationProperty);
+        public TimeSpan Duration { get { return (TimeSpan)GetValue(DurationProperty); } }
 
         VideoStatus IVideoPlayerController.Status
         {
-            get => Status;
-            set => SetValue(StatusPropertyKey, value);
+            get { return Status; }
+            set { SetValue(StatusPropertyKey, value); }
         }
 
         TimeSpan IVideoPlayerController.Duration
         {
-            get => Duration;
-            set => SetValue(DurationPropertyKey, value);
+            get { return Duration; }
+            set { SetValue(DurationPropertyKey, value); }
         }
 
         /// <summary>The loaded video can be played: a view that is not playing it leaves NotReady for Paused.</summary>

@@ -14,8 +14,8 @@ namespace TelroVel.CustomControls.Video
 
         public string Uri
         {
-            get => (string)GetValue(UriProperty);
-            set => SetValue(UriProperty, value);
+            get { return (string)GetValue(UriProperty); }
+            set { SetValue(UriProperty, value); }
         }
     }
 
@@ -26,8 +26,8 @@ namespace TelroVel.CustomControls.Video
 
         public string File
         {
-            get => (string)GetValue(FileProperty);
-            set => SetValue(FileProperty, value);
+            get { return (string)GetValue(FileProperty); }
+            set { SetValue(FileProperty, value); }
         }
     }
 
@@ -39,8 +39,8 @@ namespace TelroVel.CustomControls.Video
         /// <summary>File name of the resource, e.g. "Intro.mp4"; the platform looks it up by its name without extension.</summary>
         public string Path
         {
-            get => (string)GetValue(PathProperty);
-            set => SetValue(PathProperty, value);
+            get { return (string)GetValue(PathProperty); }
+            set { SetValue(PathProperty, value); }
         }
     }
 }

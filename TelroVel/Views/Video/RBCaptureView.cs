@@ -38,31 +38,31 @@ namespace TelroVel.Views.Video
 
         public List<CameraProfile> CameraProfiles
         {
-            get => (List<CameraProfile>)GetValue(CameraProfilesProperty);
-            set => SetValue(CameraProfilesProperty, value);
+            get { return (List<CameraProfile>)GetValue(CameraProfilesProperty); }
+            set { SetValue(CameraProfilesProperty, value); }
         }
 
         public CameraProfile SelectedProfile
         {
-            get => (CameraProfile)GetValue(SelectedProfileProperty);
-            set => SetValue(SelectedProfileProperty, value);
+            get { return (CameraProfile)GetValue(SelectedProfileProperty); }
+            set { SetValue(SelectedProfileProperty, value); }
         }
 
         public CameraQuality SelectedQuality
         {
-            get => (CameraQuality)GetValue(SelectedQualityProperty);
-            set => SetValue(SelectedQualityProperty, value);
+            get { return (CameraQuality)GetValue(SelectedQualityProperty); }
+            set { SetValue(SelectedQualityProperty, value); }
         }
 
         public bool IsAudioEnabled
         {
-            get => (bool)GetValue(IsAudioEnabledProperty);
-            set => SetValue(IsAudioEnabledProperty, value);
+            get { return (bool)GetValue(IsAudioEnabledProperty); }
+            set { SetValue(IsAudioEnabledProperty, value); }
         }
 
-        public bool IsRecording => (bool)GetValue(IsRecordingProperty);
+        public bool IsRecording { get { return (bool)GetValue(IsRecordingProperty); } }
 
-        public TimeSpan VideoDuration => (TimeSpan)GetValue(VideoDurationProperty);
+        public TimeSpan VideoDuration { get { return (TimeSpan)GetValue(VideoDurationProperty); } }
 
         public ICaptureViewRenderer Renderer { get; set; }
 
