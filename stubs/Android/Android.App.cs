@@ -16,7 +16,6 @@ namespace Android.App
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnStart() { }
-        protected virtual void OnResume() { }
         protected virtual void OnStop() { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) { }
@@ -26,7 +25,6 @@ namespace Android.App
 
         internal void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
         internal void PerformStart() => OnStart();
-        internal void PerformResume() => OnResume();
         internal void PerformStop() => OnStop();
         internal void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
     }
@@ -57,8 +55,8 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ServiceAttribute : Attribute { }
 
-    public enum Result { Canceled = 0, FirstUser = 1, Ok = -1 }
-    [Flags] public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
+    public enum Result { Canceled = 0, Ok = -1 }
+    [Flags] public enum StartCommandFlags { }
     public enum StartCommandResult { Sticky = 1 }
 }
 

@@ -55,7 +55,7 @@ namespace Android.Hardware.Camera2.Params
 
 namespace Android.Views
 {
-    public enum SurfaceOrientation { Rotation0 = 0, Rotation90 = 1, Rotation180 = 2, Rotation270 = 3 }
+    public enum SurfaceOrientation { Rotation0 = 0 }
 
     public partial class Display : Java.Lang.Object
     {
@@ -134,7 +134,7 @@ namespace Google.Common.Util.Concurrent
 
 namespace Android.Content.Res
 {
-    public enum Orientation { Undefined = 0, Portrait = 1, Landscape = 2 }
+    public enum Orientation { Portrait = 1 }
 
     public sealed partial class Configuration : Java.Lang.Object
     {

@@ -9,7 +9,7 @@ namespace Android.Media
 {
     public enum MediaError { Unknown = 1, Io = -1004 }
 
-    public enum MediaPlayerSeekMode { PreviousSync, NextSync, ClosestSync, Closest }
+    public enum MediaPlayerSeekMode { Closest = 3 }
 
     public sealed partial class PlaybackParams : Java.Lang.Object
     {

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Android.Net
 {
     public enum NetCapability { Internet = 12 }
-    public enum TransportType { Cellular = 0, Wifi = 1 }
+    public enum TransportType { Wifi = 1 }
 
     public partial class Network : Java.Lang.Object
     {

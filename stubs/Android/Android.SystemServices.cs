@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { P = 28 }
+    public enum BuildVersionCodes { }
 
     public partial class Build : Java.Lang.Object
     {
@@ -23,8 +23,6 @@ namespace Java.Util
         // The mount point of the volume this id names.
         internal readonly string Volume;
         internal UUID(string volume) { Volume = volume; }
-        public override string ToString() =>
-            new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(Volume))).ToString();
     }
 }
 
@@ -126,10 +124,8 @@ namespace Android.App
     {
         protected AlertDialog(Android.Content.Context context) : base(context) { }
         public string Message { get; private set; }
-        public string ButtonText { get; private set; }
-        public EventHandler<Android.Content.DialogClickEventArgs> ButtonHandler { get; private set; }
         public void SetMessage(string message) { Message = message; }
-        public void SetButton(string text, EventHandler<Android.Content.DialogClickEventArgs> handler) { ButtonText = text; ButtonHandler = handler; }
+        public void SetButton(string text, EventHandler<Android.Content.DialogClickEventArgs> handler) { }
 
         public partial class Builder : Java.Lang.Object
         {

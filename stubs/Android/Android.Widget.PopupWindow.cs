@@ -15,8 +15,6 @@ namespace Android.Widget
         public virtual int Height { get; set; }
         public virtual bool IsShowing { get; private set; }
         public Drawable Background { get; private set; }
-        public View ShownParent { get; private set; }
-        public GravityFlags ShownGravity { get; private set; }
         public int X { get; private set; }
         public int Y { get; private set; }
 
@@ -26,7 +24,7 @@ namespace Android.Widget
         public virtual void ShowAtLocation(View parent, GravityFlags gravity, int x, int y)
         {
             if (IsShowing || ContentView == null) return;
-            ShownParent = parent; ShownGravity = gravity; X = x; Y = y;
+            X = x; Y = y;
             IsShowing = true;
             lock (Stubs.Host.PopupWindows) Stubs.Host.PopupWindows.Add(this);
             ContentView.Measure(Spec(Width, parent.Width), Spec(Height, parent.Height));

@@ -18,10 +18,8 @@ namespace Android.Widget
     {
         public new partial class LayoutParams : MarginLayoutParams
         {
-            readonly int[] rules = new int[22];
             public LayoutParams(int w, int h) : base(w, h) { }
-            public virtual void AddRule(LayoutRules verb) => rules[(int)verb] = -1;
-            public int[] GetRules() => rules;
+            public virtual void AddRule(LayoutRules verb) { }
         }
     }
 

@@ -41,10 +41,10 @@ namespace Android.Views
 
 namespace Android.Views.InputMethods
 {
-    public enum ImeAction { Unspecified = 0, Done = 6 }
+    public enum ImeAction { Done = 6 }
 
     [Flags]
-    public enum ImeFlags { None = 0, NoExtractUi = 268435456 }
+    public enum ImeFlags { NoExtractUi = 268435456 }
 }
 
 namespace Android.Views.Autofill
@@ -67,10 +67,7 @@ namespace Android.Widget
 {
     public partial class TextView
     {
-        float? textSize;
         bool? allCaps;
-        public virtual string Text { get; set; }
-        public virtual string Hint { get; set; }
         public virtual ImeAction ImeOptions { get; set; }
         public virtual InputTypes InputType { get; set; } = InputTypes.ClassText;
         public virtual GravityFlags Gravity { get; set; } = GravityFlags.Top | GravityFlags.Start;
@@ -78,12 +75,8 @@ namespace Android.Widget
         // Buttons take the theme's all-caps text until told otherwise.
         public bool IsAllCaps => allCaps ?? this is Button;
 
-        /// <summary>In pixels; set in sp. The default is the theme's 14 sp.</summary>
-        public virtual float TextSize
-        {
-            get => textSize ?? 14 * Context.Resources.DisplayMetrics.Density;
-            set => textSize = value * Context.Resources.DisplayMetrics.Density;
-        }
+        /// <summary>In pixels: the theme's 14 sp.</summary>
+        public virtual float TextSize => 14 * Context.Resources.DisplayMetrics.Density;
 
         public virtual void SetRawInputType(InputTypes type) => InputType = type;
         public virtual void SetCursorVisible(bool visible) => IsCursorVisible = visible;
@@ -113,7 +106,7 @@ namespace Android.Widget
         public SearchView(Context context) : base(context)
         {
             var plate = new LinearLayout(context) { Background = new PlaceholderDrawable() };
-            plate.AddView(QueryText = new EditText(context));
+            plate.AddView(new EditText(context));
             plate.AddView(new ImageView(context));
             var editFrame = new LinearLayout(context);
             editFrame.AddView(new ImageView(context));
@@ -124,10 +117,5 @@ namespace Android.Widget
             bar.AddView(editFrame);
             AddView(bar);
         }
-
-        internal EditText QueryText { get; }
-        public virtual string Query => QueryText.Text;
-        public virtual string QueryHint { get => QueryText.Hint; set => QueryText.Hint = value; }
-        public virtual void SetQuery(string query, bool submit) => QueryText.Text = query;
     }
 }

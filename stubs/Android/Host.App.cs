@@ -102,16 +102,14 @@ namespace Stubs
         }
 
         public static void Start(Activity activity) => RunOnMain(activity.PerformStart);
-        public static void Resume(Activity activity) => RunOnMain(activity.PerformResume);
         /// <summary>Stops the activity, as the Home button does.</summary>
         public static void Stop(Activity activity) => RunOnMain(activity.PerformStop);
 
-        /// <summary>Launches an activity as the launcher does: OnCreate, OnStart, OnResume.</summary>
+        /// <summary>Launches an activity as the launcher does: OnCreate, OnStart.</summary>
         public static Activity Launch(Type activityType, Intent intent)
         {
             var activity = Create(activityType, intent);
             Start(activity);
-            Resume(activity);
             return activity;
         }
 

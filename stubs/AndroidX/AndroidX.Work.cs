@@ -16,7 +16,7 @@ namespace AndroidX.Work
 
     public sealed class ExistingPeriodicWorkPolicy : Java.Lang.Enum
     {
-        static readonly ExistingPeriodicWorkPolicy[] values = { new ExistingPeriodicWorkPolicy("REPLACE"), new ExistingPeriodicWorkPolicy("KEEP"), new ExistingPeriodicWorkPolicy("UPDATE") };
+        static readonly ExistingPeriodicWorkPolicy[] values = { new ExistingPeriodicWorkPolicy("REPLACE") };
         ExistingPeriodicWorkPolicy(string name) : base(name) { }
         public static ExistingPeriodicWorkPolicy[] Values() => (ExistingPeriodicWorkPolicy[])values.Clone();
     }
@@ -77,8 +77,6 @@ namespace AndroidX.Work
             readonly string kind;
             Result(string kind) { this.kind = kind; }
             public static Result InvokeSuccess() => new Outcome("Success");
-            public static Result InvokeFailure() => new Outcome("Failure");
-            public static Result InvokeRetry() => new Outcome("Retry");
             public override string ToString() => kind;
             sealed class Outcome : Result { public Outcome(string kind) : base(kind) { } }
         }

@@ -7,14 +7,9 @@ namespace Microsoft.AppCenter
 {
     public class AppCenter
     {
-        public static string AppSecret { get; private set; }
         public static Type[] Services { get; private set; }
 
-        public static void Start(string appSecret, params Type[] services)
-        {
-            AppSecret = appSecret;
-            Services = services;
-        }
+        public static void Start(string appSecret, params Type[] services) => Services = services;
     }
 }
 

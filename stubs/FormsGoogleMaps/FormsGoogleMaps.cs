@@ -9,7 +9,6 @@ namespace Xamarin
     public static class FormsGoogleMaps
     {
         public static global::Android.App.Activity Activity { get; private set; }
-        public static bool IsInitialized => Activity != null;
 
         public static void Init(global::Android.App.Activity activity, global::Android.OS.Bundle bundle, Xamarin.Forms.GoogleMaps.Android.PlatformConfig config = null) =>
             Activity = activity;

@@ -32,10 +32,7 @@ namespace Xamarin.Forms.Platform.Android
         protected override void OnElementChanged(ElementChangedEventArgs<Entry> e)
         {
             base.OnElementChanged(e);
-            if (e.NewElement == null) return;
-            if (Control == null) SetNativeControl(new FormsEditText(Context));
-            Control.Text = e.NewElement.Text;
-            Control.Hint = e.NewElement.Placeholder;
+            if (e.NewElement != null && Control == null) SetNativeControl(new FormsEditText(Context));
         }
     }
 
@@ -46,10 +43,7 @@ namespace Xamarin.Forms.Platform.Android
         protected override void OnElementChanged(ElementChangedEventArgs<Editor> e)
         {
             base.OnElementChanged(e);
-            if (e.NewElement == null) return;
-            if (Control == null) SetNativeControl(new FormsEditText(Context));
-            Control.Text = e.NewElement.Text;
-            Control.Hint = e.NewElement.Placeholder;
+            if (e.NewElement != null && Control == null) SetNativeControl(new FormsEditText(Context));
         }
     }
 
@@ -60,10 +54,7 @@ namespace Xamarin.Forms.Platform.Android
         protected override void OnElementChanged(ElementChangedEventArgs<Picker> e)
         {
             base.OnElementChanged(e);
-            if (e.NewElement == null) return;
-            if (Control == null) SetNativeControl(new EditText(Context));
-            Control.Hint = e.NewElement.Title;
-            Control.Text = e.NewElement.SelectedIndex >= 0 ? e.NewElement.Items[e.NewElement.SelectedIndex] : null;
+            if (e.NewElement != null && Control == null) SetNativeControl(new EditText(Context));
         }
     }
 
@@ -74,10 +65,7 @@ namespace Xamarin.Forms.Platform.Android
         protected override void OnElementChanged(ElementChangedEventArgs<SearchBar> e)
         {
             base.OnElementChanged(e);
-            if (e.NewElement == null) return;
-            if (Control == null) SetNativeControl(new SearchView(Context));
-            Control.SetQuery(e.NewElement.Text, false);
-            Control.QueryHint = e.NewElement.Placeholder;
+            if (e.NewElement != null && Control == null) SetNativeControl(new SearchView(Context));
         }
     }
 
@@ -104,9 +92,7 @@ namespace Xamarin.Forms.Platform.Android
         protected override void OnElementChanged(ElementChangedEventArgs<Button> e)
         {
             base.OnElementChanged(e);
-            if (e.NewElement == null) return;
-            if (Control == null) SetNativeControl(new AButton(Context));
-            Control.Text = e.NewElement.Text;
+            if (e.NewElement != null && Control == null) SetNativeControl(new AButton(Context));
         }
     }
 }

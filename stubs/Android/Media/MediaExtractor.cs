@@ -100,7 +100,7 @@ namespace Android.Media
             return SampleTrackIndex >= 0;
         }
 
-        /// <summary>Moves every selected track to the sync sample at or before (PreviousSync), after (NextSync) or nearest (ClosestSync) the time.</summary>
+        /// <summary>Moves every selected track to the sync sample at or before the time (PreviousSync).</summary>
         public void SeekTo(long timeUs, MediaExtractorSeekTo mode)
         {
             foreach (var i in selected)
@@ -108,15 +108,7 @@ namespace Android.Media
                 var t = mp4.Tracks[i];
                 var syncs = Enumerable.Range(0, t.Samples.Count).Where(k => t.Samples[k].Sync).ToList();
                 if (syncs.Count == 0) continue;
-                long Time(int k) => t.ToUs(t.Samples[k].Cts);
-                int before = syncs.LastOrDefault(k => Time(k) <= timeUs, syncs[0]);
-                int after = syncs.FirstOrDefault(k => Time(k) >= timeUs, syncs[^1]);
-                next[i] = mode switch
-                {
-                    MediaExtractorSeekTo.PreviousSync => before,
-                    MediaExtractorSeekTo.NextSync => after,
-                    _ => timeUs - Time(before) <= Time(after) - timeUs ? before : after
-                };
+                next[i] = syncs.LastOrDefault(k => t.ToUs(t.Samples[k].Cts) <= timeUs, syncs[0]);
             }
         }
 

@@ -10,11 +10,11 @@ namespace Android.Media
         CaptureFramerate = 25, VideoFrameCount = 32
     }
 
-    public enum Option { PreviousSync = 0, NextSync = 1, ClosestSync = 2, Closest = 3 }
+    public enum Option { ClosestSync = 2, Closest = 3 }
     public enum MuxerOutputType { Mpeg4 = 0 }
-    [Flags] public enum MediaExtractorSampleFlags { None = 0, Sync = 1, Encrypted = 2, PartialFrame = 4 }
-    public enum MediaExtractorSeekTo { PreviousSync = 0, NextSync = 1, ClosestSync = 2 }
-    [Flags] public enum MediaCodecBufferFlags { None = 0, KeyFrame = 1, CodecConfig = 2, EndOfStream = 4, PartialFrame = 8 }
+    [Flags] public enum MediaExtractorSampleFlags { None = 0, Sync = 1 }
+    public enum MediaExtractorSeekTo { PreviousSync = 0 }
+    [Flags] public enum MediaCodecBufferFlags { None = 0, KeyFrame = 1, EndOfStream = 4 }
 
     public sealed class MediaFormat : Java.Lang.Object
     {

@@ -44,7 +44,7 @@ namespace Android.Media
         public virtual Bitmap GetFrameAtTime(long timeUs) => GetFrameAtTime(timeUs, Option.ClosestSync);
 
         /// <summary>
-        /// Picks the frame the option names (Closest: any frame; the sync modes: key frames), so a time past the end
+        /// Picks the frame nearest the time (Closest: any frame; ClosestSync: key frames), so a time past the end
         /// gives the last frame, and has ffmpeg decode it. Null when there is no video frame.
         /// </summary>
         public virtual Bitmap GetFrameAtTime(long timeUs, Option option)
@@ -54,12 +54,7 @@ namespace Android.Media
             long start = video.Samples.Min(s => s.Cts);
             long target = start + (long) Math.Round(Math.Max(timeUs, 0) * (double) video.Timescale / 1000000);
             long before = frames.LastOrDefault(c => c <= target, frames[0]), after = frames.FirstOrDefault(c => c >= target, frames[^1]);
-            long frame = option switch
-            {
-                Option.PreviousSync => before,
-                Option.NextSync => after,
-                _ => target - before <= after - target ? before : after
-            };
+            long frame = target - before <= after - target ? before : after;
             var seconds = (video.ToUs(frame - start) / 1e6).ToString("F6", CultureInfo.InvariantCulture);
             var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -ss {seconds} -i \"{mp4.Path}\" -frames:v 1 -f image2pipe -vcodec png -")
                 { RedirectStandardOutput = true, RedirectStandardError = true });

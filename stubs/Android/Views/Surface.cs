@@ -9,12 +9,11 @@ namespace Android.Views
         internal int Width, Height;
         internal Action<byte[], long> Consumer;
         internal Android.Graphics.SurfaceTexture Texture;
-        internal bool Released;
 
         internal Surface(int width, int height, Action<byte[], long> consumer) { Width = width; Height = height; Consumer = consumer; }
         public Surface(Android.Graphics.SurfaceTexture surfaceTexture) { Texture = surfaceTexture; }
 
-        public virtual void Release() => Released = true;
+        public virtual void Release() { }
     }
 }
 
