@@ -8,7 +8,6 @@ namespace Android.Views
     public partial class LayoutInflater : Java.Lang.Object
     {
         static readonly XNamespace AndroidNs = "http://schemas.android.com/apk/res/android";
-        static readonly XNamespace AppNs = "http://schemas.android.com/apk/res-auto";
         readonly Android.Content.Context context;
 
         protected LayoutInflater(Android.Content.Context context) { this.context = context; }
@@ -40,7 +39,7 @@ namespace Android.Views
 
             int width = Dimension((string)element.Attribute(AndroidNs + "layout_width")), height = Dimension((string)element.Attribute(AndroidNs + "layout_height"));
             view.LayoutParameters = parent is AndroidX.ConstraintLayout.Widget.ConstraintLayout
-                ? new AndroidX.ConstraintLayout.Widget.ConstraintLayout.LayoutParams(width, height) { DimensionRatio = (string)element.Attribute(AppNs + "layout_constraintDimensionRatio") }
+                ? new AndroidX.ConstraintLayout.Widget.ConstraintLayout.LayoutParams(width, height)
                 : new ViewGroup.LayoutParams(width, height);
 
             foreach (var child in element.Elements())
@@ -48,12 +47,7 @@ namespace Android.Views
             return view;
         }
 
-        static int Dimension(string value) => value switch
-        {
-            null or "wrap_content" => ViewGroup.LayoutParams.WrapContent,
-            "match_parent" or "fill_parent" => ViewGroup.LayoutParams.MatchParent,
-            _ => (int)float.Parse(new string(value.TakeWhile(c => char.IsDigit(c) || c == '.').ToArray()), System.Globalization.CultureInfo.InvariantCulture),
-        };
+        static int Dimension(string value) => value == "match_parent" ? ViewGroup.LayoutParams.MatchParent : ViewGroup.LayoutParams.WrapContent;
     }
 
     public partial class View
