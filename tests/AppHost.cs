@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TelroVel.Tests.NoLooperErrors]
 
 namespace TelroVel.Tests
 {
@@ -44,6 +45,17 @@ namespace TelroVel.Tests
             Start();
             OnMain(() => Xamarin.Forms.Application.Current.MainPage = page);
             OnMain(() => { });
+        }
+    }
+
+    /// <summary>Fails every test during which an exception escaped a looper message (Android would have killed the app); a test that expects one clears it.</summary>
+    public sealed class NoLooperErrorsAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+    {
+        public override void After(MethodInfo methodUnderTest)
+        {
+            var errors = Stubs.Host.Errors.ToArray();
+            Stubs.Host.Errors.Clear();
+            Xunit.Assert.True(errors.Length == 0, "Uncaught on a looper: " + string.Join<Exception>("\n", errors));
         }
     }
 }

@@ -72,7 +72,6 @@ namespace TelroVel.Tests
             var progress = new List<float>();
             var sizes = new List<(int, int)>();
             using var red = new SKPaint { Color = SKColors.Red };
-            Stubs.Host.Errors.Clear();
 
             var result = Compose(MakeClip(), dst, (surface, t) =>
             {
@@ -82,7 +81,6 @@ namespace TelroVel.Tests
             }, CancellationToken.None, progress, sizes);
 
             Assert.Equal(dst, result);
-            Assert.Empty(Stubs.Host.Errors);
             // Displayed 240x320 scaled into 200x200 with even sides.
             Assert.Equal(new[] { (150, 200) }, sizes);
             Assert.Equal(1f, progress.Last());
@@ -135,9 +133,9 @@ namespace TelroVel.Tests
 
             var audio = Path.Combine(Dir, "audio.mp4");
             Run("ffmpeg", $"-v error -f lavfi -i sine=duration=1 -c:a aac -y {audio}");
-            Stubs.Host.Errors.Clear();
             Compose(audio, Path.Combine(Dir, "none.mp4"), (s, t) => { }, CancellationToken.None);
             Assert.Contains(Stubs.Host.Errors, e => e.Message == "Could not find video track");
+            Stubs.Host.Errors.Clear();
             Assert.False(File.Exists(Path.Combine(Dir, "none.mp4")));
         }
     }

@@ -28,6 +28,8 @@ namespace Android.Views
         public virtual int Id { get; set; } = NoId;
         public IViewParent Parent { get; internal set; }
         public virtual ViewGroup.LayoutParams LayoutParameters { get; set; }
+        /// <summary>The view left the window: its parent, or an ancestor, was removed.</summary>
+        internal virtual void Detach() { }
     }
 
     public partial interface IViewParent : Android.Runtime.IJavaObject, Java.Interop.IJavaPeerable { }
@@ -46,7 +48,8 @@ namespace Android.Views
             child.Parent = this;
             OnChildAdded(child);
         }
-        public virtual void RemoveView(View child) { if (children.Remove(child)) child.Parent = null; }
+        public virtual void RemoveView(View child) { if (children.Remove(child)) { child.Parent = null; child.Detach(); } }
+        internal override void Detach() { foreach (var c in children) c.Detach(); }
         public virtual void RemoveAllViews() { foreach (var c in children) c.Parent = null; children.Clear(); }
         partial void OnChildAdded(View child);
 

@@ -95,6 +95,9 @@ namespace Android.Widget
             playWhenReady = false;
         }
 
+        // Leaving the window destroys the surface, which releases the player.
+        internal override void Detach() => StopPlayback();
+
         public virtual void StopPlayback()
         {
             player?.Release();
