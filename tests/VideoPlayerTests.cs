@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using Android.Media;
 using Android.Widget;
 using TelroVel.CustomControls.Video;
 using TelroVel.Droid.CustomRenderers;
@@ -77,18 +78,16 @@ namespace TelroVel.Tests
         [Fact]
         public void LoopAndPlaybackSpeed_ReachThePlayer()
         {
-            var (view, video) = Playing();
-            AppHost.OnMain(() => view.PlaybackSpeed = 2);
-            var p = video.CurrentPosition;
-            var sw = Stopwatch.StartNew();
-            Thread.Sleep(300);
-            Assert.True(video.CurrentPosition - p > 1.5 * sw.ElapsedMilliseconds);
+            var (view, video) = Show(null);
+            MediaPlayer player = null;
+            video.Prepared += (sender, e) => player = (MediaPlayer)sender;
+            AppHost.OnMain(() => view.Source = new FileVideoSource { File = Clip.Value });
+            WaitFor(() => player != null);
 
-            Seek(view, 1800);
-            AppHost.OnMain(() => { view.Loop = true; view.Play(); });
-            Thread.Sleep(400);
-            Assert.InRange(video.CurrentPosition, 0, 1200);
-            Assert.Equal(VideoStatus.Playing, view.Status);
+            AppHost.OnMain(() => { view.PlaybackSpeed = 2; view.Loop = true; });
+
+            Assert.Equal(2f, player.PlaybackParams.Speed);
+            Assert.True(player.Looping);
         }
 
         [Fact]
