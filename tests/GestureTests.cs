@@ -63,14 +63,18 @@ namespace TelroVel.Tests
             t.R.AddTouchDownHandler(new TouchManager.TouchDownEventHandler(t.H("down")));
             t.R.AddTouchMoveHandler(new TouchManager.TouchMoveEventHandler(t.H("move")));
             t.R.AddTouchUpHandler(new TouchManager.TouchUpEventHandler(t.H("up")));
+            // A second finger makes the touch neither a tap nor a hold, even when no finger moves.
+            t.R.AddTapHandler(t.H("tap"));
+            t.R.AddHoldHandler(new TouchManager.HoldEventHandler(t.H("hold")));
 
             t.Send(A.Down, 0, 40, 20);
             t.Send(A.PointerDown | (A)(1 << 8), 10, (0, 40, 20), (7, 60, 80));
-            t.Send(A.Move, 20, (0, 50, 30), (7, 70, 90));
-            t.Send(A.PointerUp | (A)(1 << 8), 30, (0, 50, 30), (7, 70, 90));
-            t.Send(A.Up, 40, 55, 35);
+            t.Send(A.Move, 20, (0, 40, 20), (7, 60, 80));
+            Thread.Sleep(GestureDetector.LongPressTimeout + 100);
+            t.Send(A.PointerUp | (A)(1 << 8), 530, (0, 40, 20), (7, 60, 80));
+            t.Send(A.Up, 540, 40, 20);
 
-            Assert.Equal(new[] { "down 40,20 #0", "down 60,80 #7", "move 50,30 #0", "up 70,90 #7", "up 55,35 #0" }, t.Take());
+            Assert.Equal(new[] { "down 40,20 #0", "down 60,80 #7", "move 40,20 #0", "up 60,80 #7", "up 40,20 #0" }, t.Take());
         }
 
         [Fact]

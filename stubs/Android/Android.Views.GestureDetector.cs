@@ -1,4 +1,4 @@
-// Stand-in for Android.Views.GestureDetector: just the down, single tap, double tap, long press and scroll its one listener acts on.
+// Stand-in for Android.Views.GestureDetector: just the down, second finger, single tap, double tap, long press and scroll its one listener acts on.
 using Android.OS;
 
 namespace Android.Views
@@ -48,6 +48,11 @@ namespace Android.Views
                     float dx = lastX - x, dy = lastY - y;
                     lastX = x; lastY = y;
                     return listener.OnScroll(down, ev, dx, dy);
+                case MotionEventActions.PointerDown:
+                    // A second finger makes the press neither a tap nor a hold.
+                    tap = false;
+                    press++;
+                    break;
                 case MotionEventActions.Up:
                     press++;
                     tapUp = tap ? ev : null;
