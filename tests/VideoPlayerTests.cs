@@ -48,6 +48,8 @@ namespace TelroVel.Tests
         public void FileSourceWithAutoPlay_Plays()
         {
             var (view, _) = Show(new FileVideoSource { File = Clip.Value });
+            var offMain = 0;
+            view.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(view.Position) && Android.OS.Looper.MyLooper() != Android.OS.Looper.MainLooper) offMain++; };
             Assert.Equal(VideoStatus.Playing, view.Status);
             WaitFor(() => view.Duration > TimeSpan.Zero);
             Assert.InRange(view.Duration.TotalMilliseconds, 1950, 2050);
@@ -55,6 +57,7 @@ namespace TelroVel.Tests
             var first = view.Position;
             WaitFor(() => view.Position > first);
             Assert.Equal(VideoStatus.Playing, view.Status);
+            Assert.Equal(0, offMain);
         }
 
         [Fact]
@@ -73,6 +76,10 @@ namespace TelroVel.Tests
 
             AppHost.OnMain(() => view.Position = TimeSpan.FromMilliseconds(1500));
             Assert.Equal(1500, video.CurrentPosition);
+
+            // Stop releases the player; a later position waits for the next prepared source.
+            AppHost.OnMain(() => { view.Stop(); view.Position = TimeSpan.FromMilliseconds(500); });
+            Assert.Equal(VideoStatus.Paused, view.Status);
         }
 
         [Fact]
@@ -81,13 +88,16 @@ namespace TelroVel.Tests
             var (view, video) = Show(null);
             MediaPlayer player = null;
             video.Prepared += (sender, e) => player = (MediaPlayer)sender;
+            // Set before there is a player: looping is applied once the source is prepared.
+            AppHost.OnMain(() => { view.Loop = true; view.PlaybackSpeed = 1.5f; });
             AppHost.OnMain(() => view.Source = new FileVideoSource { File = Clip.Value });
             WaitFor(() => player != null);
+            Assert.True(player.Looping);
 
-            AppHost.OnMain(() => { view.PlaybackSpeed = 2; view.Loop = true; });
+            AppHost.OnMain(() => { view.PlaybackSpeed = 2; view.Loop = false; });
 
             Assert.Equal(2f, player.PlaybackParams.Speed);
-            Assert.True(player.Looping);
+            Assert.False(player.Looping);
         }
 
         [Fact]

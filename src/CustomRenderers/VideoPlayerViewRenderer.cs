@@ -37,8 +37,8 @@ namespace TelroVel.Droid.CustomRenderers
 
         /// <summary>
         /// Only one polling loop may run: while a token source exists, further calls return at
-        /// once. The loop runs on a thread-pool thread and reports the position every 50 ms until
-        /// cancelled.
+        /// once. The loop runs on a thread-pool thread with its own token source and, every 50 ms
+        /// until cancelled, has the position reported on the main thread.
         /// </summary>
         private void StartPlaybackProgressTimer()
         {
@@ -47,18 +47,18 @@ namespace TelroVel.Droid.CustomRenderers
                 return;
             }
 
-            _updatePlaybackProgressTimerCancellationTokenSource = new CancellationTokenSource();
+            var cancellationTokenSource = _updatePlaybackProgressTimerCancellationTokenSource = new CancellationTokenSource();
 
             Task.Run(() =>
             {
-                while (!_updatePlaybackProgressTimerCancellationTokenSource.Token.IsCancellationRequested)
+                while (!cancellationTokenSource.Token.IsCancellationRequested)
                 {
-                    UpdatePlaybackProgressFromTimer();
+                    Device.BeginInvokeOnMainThread(UpdatePlaybackProgressFromTimer);
                     // Waiting on the token ends the delay as soon as Stop cancels it, instead of
                     // after the full 50 ms.
-                    Task.Delay(50).Wait(_updatePlaybackProgressTimerCancellationTokenSource.Token);
+                    Task.Delay(50).Wait(cancellationTokenSource.Token);
                 }
-            }, _updatePlaybackProgressTimerCancellationTokenSource.Token);
+            }, cancellationTokenSource.Token);
         }
         /// <summary>
         /// The field is cleared after cancelling so the next Start creates a new token source and
@@ -77,7 +77,7 @@ namespace TelroVel.Droid.CustomRenderers
         {
             var currentPosition = TimeSpan.FromMilliseconds(_videoView.CurrentPosition);
 
-            ((IElementController)Element).SetValueFromRenderer(VideoPlayerView.PositionProperty, currentPosition);
+            ((IElementController)Element)?.SetValueFromRenderer(VideoPlayerView.PositionProperty, currentPosition);
 
             var videoPlayer = Element;
             // If the status has already been set to Paused, the timer stops itself.
@@ -218,13 +218,15 @@ namespace TelroVel.Droid.CustomRenderers
                     _mediaPlayer.SeekTo((int)Element.Position.TotalMilliseconds, MediaPlayerSeekMode.Closest);
                 }
             }
-            else if (args.PropertyName == VideoPlayerView.PlaybackSpeedProperty.PropertyName)
+            // Before the source is prepared there is no player: Prepared applies Loop, and speed
+            // waits for its next change.
+            else if (args.PropertyName == VideoPlayerView.PlaybackSpeedProperty.PropertyName && _isPrepared)
             {
                 var playbackParams = new PlaybackParams();
                 playbackParams.SetSpeed(Element.PlaybackSpeed);
                 _mediaPlayer.PlaybackParams = playbackParams;
             }
-            else if (args.PropertyName == VideoPlayerView.LoopProperty.PropertyName)
+            else if (args.PropertyName == VideoPlayerView.LoopProperty.PropertyName && _isPrepared)
             {
                 _mediaPlayer.Looping = Element.Loop;
             }
@@ -312,6 +314,8 @@ namespace TelroVel.Droid.CustomRenderers
         private void OnStopRequested(object sender, EventArgs args)
         {
             _videoView.StopPlayback();
+            // StopPlayback released the player, so seeks wait for the next prepared source.
+            _isPrepared = false;
             OnVideoStoppedPlaying();
         }
         #endregion

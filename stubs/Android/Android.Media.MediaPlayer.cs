@@ -118,6 +118,7 @@ namespace Android.Media
 
         public virtual void SeekTo(long msec, MediaPlayerSeekMode mode)
         {
+            if (state == State.Idle) throw new Java.Lang.IllegalStateException("seekTo called on a released player");
             basePosition = Math.Clamp(msec, 0, duration);
             startedAt = Now;
             if (state == State.Started) ScheduleEnd();
