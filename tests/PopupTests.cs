@@ -53,6 +53,8 @@ namespace TelroVel.Tests
         public void OpensViewBelowTargetSizedAndAnimatedIn()
         {
             var view = NewView();
+            var context = new object();
+            AppHost.OnMain(() => page.BindingContext = context);
             var opened = 0;
             var popup = AppHost.OnMain(() => DependencyService.Get<IPopup>(DependencyFetchTarget.NewInstance));
             popup.IsOpenChanged += (s, e) => opened++;
@@ -70,6 +72,9 @@ namespace TelroVel.Tests
 
             var container = (IGViewContainer)window.ContentView;
             Assert.Same(view, container.renderer.Element);
+            // The placement target is the view's parent, so the view inherits its binding context.
+            Assert.Same(button, view.Parent);
+            Assert.Same(context, view.BindingContext);
             Assert.Equal(window.Width, container.Width);
             Assert.Equal(100, view.Width, 0);
             WaitUntil(() => container.Alpha == 1f && container.ScaleX == 1f && container.ScaleY == 1f);

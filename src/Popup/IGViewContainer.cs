@@ -221,7 +221,8 @@ namespace TelroVel.Droid.Popup
 
         /// <summary>
         /// A renderer is made only when both view and owner are set; either one null leaves the
-        /// container empty.
+        /// container empty. The owner becomes the view's Forms parent, so the view inherits its
+        /// binding context and resources.
         /// </summary>
         private void AttachInnerView()
         {
@@ -230,6 +231,7 @@ namespace TelroVel.Droid.Popup
                 return;
             }
 
+            this.view.Parent = owner;
             this.renderer = Platform.CreateRendererWithContext(view, Application.Context);
 
             this.invalidateMeasureMethod = this.renderer.Element.GetType().GetMethod("InvalidateMeasure", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, new Type[0], new ParameterModifier[0]);
