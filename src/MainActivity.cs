@@ -127,6 +127,7 @@ namespace TelroVel.Droid
             var resources = this.Theme.ObtainStyledAttributes(new[] {
                               Android.Resource.Attribute.ActionBarSize});
             float actionBarSizePixels = resources.GetDimension(0, 0);
+            resources.Recycle();
             // Converts the action bar size from pixels to density-independent units; for example
             // 168 px at density 3.0 gives 56.
             int actionBarSize = (int)(actionBarSizePixels / this.Resources.DisplayMetrics.Density);
@@ -313,6 +314,10 @@ namespace TelroVel.Droid
             {
                 Android.Net.Network availableNetwork = null;
 
+                // A new attempt, such as a retry, first releases the request of the one before.
+                if (this.callback != null)
+                    connectivityManager.UnregisterNetworkCallback(this.callback);
+
                 this.callback = new NetworkConfiguratorCallback()
                 {
                     NetworkAvailable = (n) =>
@@ -338,9 +343,8 @@ namespace TelroVel.Droid
                     }
                 };
 
-                // The callback is kept in a field so DisconnectWiFiNetwork can unregister it;
-                // calling ConnectWifiNetwork again overwrites the field, and only the newest
-                // callback can then be unregistered.
+                // The callback is kept in a field so DisconnectWiFiNetwork, or the next attempt,
+                // can unregister it.
                 connectivityManager.RequestNetwork(networkRequest , this.callback);
                 
                 // Blocks until the request callback fires once: OnAvailable supplies the network,
@@ -381,6 +385,8 @@ namespace TelroVel.Droid
             {
                 var connectivityManager = _context.GetSystemService(Context.ConnectivityService) as Android.Net.ConnectivityManager;
                 connectivityManager.UnregisterNetworkCallback(this.callback);
+                // Cleared so a second disconnect does not unregister it again.
+                this.callback = null;
             }
 
             UnbindProcessFromWiFi();

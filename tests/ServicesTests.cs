@@ -129,11 +129,12 @@ namespace TelroVel.Tests
         static Task<bool> Connect(string ssid, string password) =>
             AppHost.OnMain(() => Get<INetworkConfigurator>().ConnectWifiNetwork(ssid, password));
 
+        static void Disconnect() => AppHost.OnMain(() => Get<INetworkConfigurator>().DisconnectWiFiNetwork());
+
         [Fact]
         public async Task ConnectWifiNetworkAsksForThatWifiAndBindsTheProcessOnceAvailable()
         {
-            lock (Host.NetworkRequests) Host.NetworkRequests.Clear();
-            Host.BoundNetwork = null;
+            Disconnect();
             var connected = Connect("Camera-AP", "secret123");
             var request = Assert.Single(Host.NetworkRequests).Request;
             var wifi = Assert.IsType<WifiNetworkSpecifier>(request.NetworkSpecifier);
@@ -146,23 +147,30 @@ namespace TelroVel.Tests
             Assert.True(await connected.WaitAsync(Wait));
             Assert.Same(network, Host.BoundNetwork);
 
-            // Leaving releases the request and routes the process back to the default network.
-            AppHost.OnMain(() => Get<INetworkConfigurator>().DisconnectWiFiNetwork());
+            // Leaving releases the request and routes the process back to the default network; leaving again is harmless.
+            Disconnect();
             Assert.Empty(Host.NetworkRequests);
             Assert.Null(Host.BoundNetwork);
+            Disconnect();
         }
 
         [Fact]
         public async Task ConnectWifiNetworkFailsWhenTheNetworkIsUnavailableOrWifiIsOff()
         {
-            lock (Host.NetworkRequests) Host.NetworkRequests.Clear();
-            Host.BoundNetwork = null;
+            Disconnect();
             var connected = Connect("Camera-AP", "wrong");
             Host.AnswerNetworkRequest(false);
             Assert.False(await connected.WaitAsync(Wait));
             Assert.Null(Host.BoundNetwork);
 
-            lock (Host.NetworkRequests) Host.NetworkRequests.Clear();
+            // A retry releases the failed attempt's request.
+            connected = Connect("Camera-AP", "secret123");
+            var retry = Assert.Single(Host.NetworkRequests).Request.NetworkSpecifier;
+            Assert.Equal("secret123", Assert.IsType<WifiNetworkSpecifier>(retry).Wpa2Passphrase);
+            Host.AnswerNetworkRequest(false);
+            Assert.False(await connected.WaitAsync(Wait));
+
+            Disconnect();
             Host.WifiEnabled = false;
             try { Assert.False(await Connect("Camera-AP", "secret123").WaitAsync(Wait)); }
             finally { Host.WifiEnabled = true; }

@@ -133,6 +133,8 @@ namespace Android.Content.Res
         // The theme's action bar height: 56dp.
         public virtual float GetDimension(int index, float defValue) =>
             index < attrs.Length && attrs[index] == Android.Resource.Attribute.ActionBarSize ? 56 * Stubs.Host.Density : defValue;
+
+        public virtual void Recycle() { }
     }
 
     public partial class AssetFileDescriptor : Java.Lang.Object

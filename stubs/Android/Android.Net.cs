@@ -57,7 +57,9 @@ namespace Android.Net
 
         public virtual void UnregisterNetworkCallback(NetworkCallback networkCallback)
         {
-            lock (Stubs.Host.NetworkRequests) Stubs.Host.NetworkRequests.RemoveAll(r => r.Callback == networkCallback);
+            lock (Stubs.Host.NetworkRequests)
+                if (Stubs.Host.NetworkRequests.RemoveAll(r => r.Callback == networkCallback) == 0)
+                    throw new Java.Lang.IllegalArgumentException("NetworkCallback was not registered");
         }
 
         public partial class NetworkCallback : Java.Lang.Object

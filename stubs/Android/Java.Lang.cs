@@ -39,6 +39,8 @@ namespace Java.Lang
     public partial class Exception : Throwable { public Exception() { } public Exception(string message) : base(message) { } }
     public partial class RuntimeException : Exception { public RuntimeException() { } public RuntimeException(string message) : base(message) { } }
     public partial class IllegalStateException : RuntimeException { public IllegalStateException() { } public IllegalStateException(string message) : base(message) { } }
+    public partial class IllegalArgumentException : RuntimeException { public IllegalArgumentException(string message) : base(message) { } }
+    public partial class SecurityException : RuntimeException { public SecurityException(string message) : base(message) { } }
 
     public abstract partial class Enum : Object
     {
