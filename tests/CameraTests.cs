@@ -68,6 +68,11 @@ namespace TelroVel.Tests
             }, view.CameraProfiles.Select(p => $"{p.CameraType}: " + string.Join(", ", p.Qualities.Select(q => $"{q.Resolution} {q.FpsRange.Lower}-{q.FpsRange.Upper}"))));
             Assert.Equal(CameraType.Back, view.SelectedProfile.CameraType);
             Assert.Equal((CameraSelector.LensFacingBack, "HD", 60, 60), Host.CameraBinding);
+
+            // A device with only a back lens lists that lens alone.
+            Host.FrontCameraPresent = false;
+            try { Assert.Equal(new[] { CameraType.Back }, Show().CameraProfiles.Select(p => p.CameraType)); }
+            finally { Host.FrontCameraPresent = true; }
         }
 
         [Fact]

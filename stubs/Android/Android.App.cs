@@ -132,7 +132,7 @@ namespace Java.Util.Concurrent
         readonly long nanos;
         TimeUnit(string name, long nanos) : base(name) { this.nanos = nanos; }
         public static TimeUnit Nanoseconds { get; } = new TimeUnit("NANOSECONDS", 1);
-        public static TimeUnit Days { get; } = new TimeUnit("DAYS", 86_400_000_000_000);
+        public static TimeUnit Seconds { get; } = new TimeUnit("SECONDS", 1_000_000_000);
         public long ToSeconds(long duration) => nanos >= 1_000_000_000 ? duration * (nanos / 1_000_000_000) : duration / (1_000_000_000 / nanos);
     }
 }

@@ -36,6 +36,9 @@ namespace Stubs
             },
         };
 
+        /// <summary>False: the device has only its back lens.</summary>
+        public static bool FrontCameraPresent = true;
+
         /// <summary>Every recording started: its output file and whether it records audio.</summary>
         public static readonly List<(string File, bool Audio)> CameraRecordings = new List<(string, bool)>();
 

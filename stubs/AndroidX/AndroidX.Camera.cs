@@ -151,7 +151,7 @@ namespace AndroidX.Camera.Lifecycle
 
         public static IListenableFuture GetInstance(Android.Content.Context context) => new Future(Instance);
 
-        public IList<ICameraInfo> AvailableCameraInfos => Cameras.Cast<ICameraInfo>().ToList();
+        public IList<ICameraInfo> AvailableCameraInfos => Cameras.Where(c => c.LensFacing == CameraSelector.LensFacingBack || Stubs.Host.FrontCameraPresent).Cast<ICameraInfo>().ToList();
 
         public ICamera BindToLifecycle(AndroidX.Lifecycle.ILifecycleOwner lifecycleOwner, CameraSelector cameraSelector, params UseCase[] useCases)
         {

@@ -146,7 +146,7 @@ namespace TelroVel.Droid.CustomRenderers.Camera
             var focusPoint = _previewView.MeteringPointFactory.CreatePoint(x, y);
 
             var focusAction = new FocusMeteringAction.Builder(focusPoint, FocusMeteringAction.FlagAf | FocusMeteringAction.FlagAe)
-            .SetAutoCancelDuration(5, TimeUnit.Days)
+            .SetAutoCancelDuration(5, TimeUnit.Seconds)
             .Build();
             camera?.CameraControl?.StartFocusAndMetering(focusAction);
         }
@@ -309,7 +309,7 @@ namespace TelroVel.Droid.CustomRenderers.Camera
             }
             catch (Java.Lang.Exception exc)
             {
-                ResetUIandState($"bindToLifecycle failed: $exc");
+                ResetUIandState($"bindToLifecycle failed: {exc}");
             }
 
             Task.Run(async () =>
@@ -412,6 +412,10 @@ namespace TelroVel.Droid.CustomRenderers.Camera
             cameraInfos.Add(frontCamera);
             foreach (ICameraInfo info in cameraInfos)
             {
+                // A lens the device lacks is left out.
+                if (info == null)
+                    continue;
+
                 try
                 {
                     // enumerate quality and FPS capabilities for Back lensFacing
