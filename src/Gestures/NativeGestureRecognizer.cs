@@ -68,6 +68,9 @@ namespace TelroVel.Droid.Gestures
             if (newRenderer != null)
             {
                 var r = (IVisualElementRenderer)newRenderer;
+                // The old native view is let go, so it no longer reports touches here.
+                if (this.nativeView != null)
+                    this.nativeView.Touch -= NativeView_Touch;
                 this.nativeView = r.View;
                 nativeView.Touch += NativeView_Touch;
             }
@@ -223,7 +226,7 @@ namespace TelroVel.Droid.Gestures
                             // swipe handled below.
                             shouldCancelTouch = true;
                         }
-                        // Only Up resets the decision, so the next gesture decides afresh.
+                        // Up and Cancel reset the decision, so the next gesture decides afresh.
                         // PointerUp leaves it as it is.
                         isSwiping = false;
                         isDecided = false;
@@ -239,6 +242,11 @@ namespace TelroVel.Droid.Gestures
                     break;
                 case MotionEventActions.PointerUp:
                     OnTouchUp(new TouchContext(new Point(x, y), pointerId));
+                    break;
+                case MotionEventActions.Cancel:
+                    // A cancelled gesture ends its swipe decision as Up does.
+                    isSwiping = false;
+                    isDecided = false;
                     break;
             }
 

@@ -12,7 +12,7 @@ namespace Android.Views
 
     public enum MotionEventActions
     {
-        Down = 0, Up = 1, Move = 2, PointerDown = 5, PointerUp = 6,
+        Down = 0, Up = 1, Move = 2, Cancel = 3, PointerDown = 5, PointerUp = 6,
         Mask = 0xff, PointerIndexMask = 0xff00, PointerIndexShift = 8
     }
 
