@@ -94,6 +94,8 @@ namespace TelroVel.Tests
             Assert.InRange(double.Parse(video.GetProperty("duration").GetString(), System.Globalization.CultureInfo.InvariantCulture), 0.9, 1.1);
             // 0.5 s to 1.5 s, both ends included.
             Assert.Equal("31", video.GetProperty("nb_frames").GetString());
+            // No audio from before the start delays the video.
+            Assert.Equal("0.000000", video.GetProperty("start_time").GetString());
             Assert.Equal(Rotation(Streams(MakeClip())[0]), Rotation(video));
 
             // ffmpeg applies the rotation hint: a 150x200 frame, red where the callback drew, black elsewhere.
@@ -122,7 +124,7 @@ namespace TelroVel.Tests
         }
 
         [Fact]
-        public void ComposeVideo_CancelledOrWithoutVideoTrack_GivesNoOutput()
+        public void ComposeVideo_CancelledGivesNoOutput_ErrorsReachTheCaller()
         {
             var dst = Path.Combine(Dir, "cancelled.mp4");
             File.Delete(dst);
@@ -133,10 +135,14 @@ namespace TelroVel.Tests
 
             var audio = Path.Combine(Dir, "audio.mp4");
             Run("ffmpeg", $"-v error -f lavfi -i sine=duration=1 -c:a aac -y {audio}");
-            Compose(audio, Path.Combine(Dir, "none.mp4"), (s, t) => { }, CancellationToken.None);
-            Assert.Contains(Stubs.Host.Errors, e => e.Message == "Could not find video track");
-            Stubs.Host.Errors.Clear();
+            var error = Assert.Throws<AggregateException>(() => Compose(audio, Path.Combine(Dir, "none.mp4"), (s, t) => { }, CancellationToken.None));
+            Assert.Equal("Could not find video track", error.InnerException.Message);
             Assert.False(File.Exists(Path.Combine(Dir, "none.mp4")));
+
+            Stubs.Host.EncoderFails = true;
+            try { error = Assert.Throws<AggregateException>(() => Compose(MakeClip(), Path.Combine(Dir, "failed.mp4"), (s, t) => { }, CancellationToken.None)); }
+            finally { Stubs.Host.EncoderFails = false; }
+            Assert.IsType<Android.Media.MediaCodec.CodecException>(error.InnerException);
         }
     }
 }

@@ -107,6 +107,8 @@ namespace Telrovel.Droid.Services {
 		SKSurface overlaySurface;
 
 		CancellationToken cancellationToken;
+		// What ended the last run in error; ComposeVideo rethrows it to its caller.
+		Exception RunError;
 		float MaxOutputHeight;
 		float MaxOutputWidth;
 		Handler RunThreadHandler;
@@ -138,6 +140,9 @@ namespace Telrovel.Droid.Services {
 		public float ExportDuration { get; protected set; }
 
 		public override void OnError(MediaCodec codec, MediaCodec.CodecException e) {
+			// No end-of-stream follows a codec error, so the run ends here and hands the error on.
+			RunError = e;
+			RunThreadHandler?.Post(() => Android.OS.Looper.MyLooper().QuitSafely());
 		}
 
 		public override void OnInputBufferAvailable(MediaCodec codec, int index) {
@@ -336,6 +341,7 @@ namespace Telrovel.Droid.Services {
 			MaxOutputWidth = maxOutputWidth;
 
 			conversionDoneSemaphore = new SemaphoreSlim(0, 1);
+			RunError = null;
 
 			// Conversion works on a Codec -> CodecCallback system and shouldn't be run on the main (UI) thread.
 			// Hence we start a manual thread here and wait for it to signal it's done via the conversionDoneSemaphore.
@@ -358,6 +364,10 @@ namespace Telrovel.Droid.Services {
 			}
 
 			t.Join();
+
+			if (RunError != null) {
+				throw RunError;
+			}
 
 			// A cancelled run returns null and removes the partial output file.
 			if (ct.IsCancellationRequested) {
@@ -481,6 +491,9 @@ namespace Telrovel.Droid.Services {
 					InputVideoDecoder.QueueInputBuffer(availableBufferId, 0, 0, correctedSampleTime, MediaCodecBufferFlags.EndOfStream);
 					isDecoderInputDone = true;
 					return;
+				} else if (Extractor.SampleTrackIndex == InputAudioTrackIndex && InputAudioTrackIndex >= 0 && correctedSampleTime < 0) {
+					// Audio before the export start is dropped, as ProcessFrame drops the video before it.
+					Extractor.Advance();
 				} else if (Extractor.SampleTrackIndex == InputAudioTrackIndex && InputAudioTrackIndex >= 0) {
 					// Copy residing sample from the extractor's buffer to our buffer, then advance to next sample before exiting.
 					// Copy is mandatory as the extractor will Invalidate the buffer at Advance().
@@ -729,14 +742,15 @@ namespace Telrovel.Droid.Services {
 				if (ExportStartTime > 0) {
 					// PreviousSync starts decoding at the keyframe before the start time, so the
 					// frames the decoder needs are present. Samples before the start get negative
-					// corrected times and are dropped in ProcessFrame.
+					// corrected times: video ones are dropped in ProcessFrame, audio ones when read.
 					Extractor.SeekTo((long) (ExportStartTime * 1_000_000), MediaExtractorSeekTo.PreviousSync);
 				}
 
 				// Start the "main" loop, headless Looper entry point, here, in the thread we're running. Blocking until we call looper.exit().
 				Looper.Loop();
 			} catch (Exception e) {
-				throw e;
+				// Kept for ComposeVideo: thrown here it would end the process, not reach the caller.
+				RunError = e;
 			} finally {
 				CleanupResources();
 				conversionDoneSemaphore.Release();

@@ -26,6 +26,8 @@ namespace Stubs
         public static string Imei = "358240051111110";
         /// <summary>When false, the volume holding a path can't be found (StorageManager throws).</summary>
         public static bool StorageVolumePresent = true;
+        /// <summary>True: the video encoder reports a codec error when its stream ends.</summary>
+        public static bool EncoderFails;
         public static readonly Dictionary<string, int> SecureSettings = new Dictionary<string, int>();
 
         /// <summary>Network requests the app made and has not unregistered, oldest first.</summary>

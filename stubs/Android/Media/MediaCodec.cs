@@ -162,7 +162,7 @@ namespace Android.Media
             {
                 ffmpeg.StandardInput.Close();
                 ffmpeg.WaitForExit();
-                if (ffmpeg.ExitCode != 0) { callback.OnError(this, new CodecException("ffmpeg exited with " + ffmpeg.ExitCode)); return; }
+                if (ffmpeg.ExitCode != 0 || Stubs.Host.EncoderFails) { callback.OnError(this, new CodecException("encoder failed, ffmpeg exited with " + ffmpeg.ExitCode)); return; }
                 var extractor = new MediaExtractor();
                 extractor.SetDataSource(encodedFile);
                 extractor.SelectTrack(0);
