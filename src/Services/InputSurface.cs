@@ -145,7 +145,8 @@ namespace Telrovel.Droid.Services
             }
 
             if(doReleaseSurface){
-                Surface.Release();
+                // Null after an earlier Dispose.
+                Surface?.Release();
             }
 
             // Handles are reset so a later MakeCurrent throws instead of using destroyed objects.

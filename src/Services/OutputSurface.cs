@@ -26,8 +26,8 @@ namespace Telrovel.Droid.Services
         EGLSurface eglSurface = EGL14.EglNoSurface;
 
         /// <summary>
-        /// Capacity is one: a second frame arriving before AwaitNewImage consumes the first makes
-        /// Release throw SemaphoreFullException.
+        /// Capacity is one: a second frame arriving before AwaitNewImage consumes the first is
+        /// latched by the same UpdateTexImage, so it does not release the semaphore again.
         /// </summary>
         readonly SemaphoreSlim FrameAvailableSemaphore = new SemaphoreSlim(0, 1);
 
@@ -220,7 +220,9 @@ namespace Telrovel.Droid.Services
 
         public void OnFrameAvailable(SurfaceTexture surfaceTexture)
         {
-            FrameAvailableSemaphore.Release();
+            // Only this callback thread releases, so the count cannot fill up between check and release.
+            if (FrameAvailableSemaphore.CurrentCount == 0)
+                FrameAvailableSemaphore.Release();
         }
 
         /// <summary>
