@@ -50,7 +50,9 @@ namespace TelroVel.Tests
             var second = NewFile(name, 2000);
 
             Await(async () => { await service.SaveVideo(first); return 0; });
-            Await(async () => { await service.SaveVideo(second); return 0; });
+            // A name already in the album is not overwritten, and the caller is told.
+            var error = Assert.Throws<AggregateException>(() => Await(async () => { await service.SaveVideo(second); return 0; }));
+            Assert.IsType<IOException>(error.InnerException);
 
             var saved = Path.Combine(Host.ExternalStorageDirectory, "Movies", "Telrovel Videos", name);
             Assert.Equal(File.ReadAllBytes(first), File.ReadAllBytes(saved));
@@ -58,7 +60,7 @@ namespace TelroVel.Tests
         }
 
         /// <summary>Picks the file in the chooser; onShown runs on the main thread once the progress popup shows, before it is hidden.</summary>
-        VideoTempFileResult Pick(string picked, Action<ProgressPopupView> onShown, out bool shown)
+        VideoTempFileResult Pick(string picked, Action<ProgressPopupView> onShown, out bool shown, string into = null)
         {
             var service = Service();
             AppHost.SetPage(new ContentPage());
@@ -76,7 +78,7 @@ namespace TelroVel.Tests
             try
             {
                 main.Post(Probe);
-                var result = Await(() => service.PickVideoAndSaveToTemporaryFile(dir));
+                var result = Await(() => service.PickVideoAndSaveToTemporaryFile(into ?? dir));
                 shown = seen;
                 return result;
             }
@@ -106,7 +108,7 @@ namespace TelroVel.Tests
         }
 
         [Fact]
-        public void CancelFromThePopupDuringTheCopyReturnsNullAndLeavesNoFile()
+        public void CancelFromThePopupReturnsNullAndLeavesNoFile_AFailedCopyClosesThePopupToo()
         {
             var picked = NewFile("race.mov", 32 << 20);
 
@@ -118,6 +120,11 @@ namespace TelroVel.Tests
             Assert.True(shown);
             Assert.Null(result);
             Assert.False(File.Exists(Path.Combine(dir, "tmp-video-import.mov")));
+            AssertPopupClosed();
+
+            // A copy that fails (no such folder) closes the popup and reaches the caller.
+            var error = Assert.Throws<AggregateException>(() => Pick(picked, p => { }, out _, Path.Combine(dir, "missing")));
+            Assert.IsType<DirectoryNotFoundException>(error.InnerException);
             AssertPopupClosed();
         }
 

@@ -40,8 +40,8 @@ namespace TelroVel.Droid.Services
 		
 		/// <summary>
 		/// Copies the file at path into the public Movies/Telrovel Videos folder under the same file
-		/// name, then asks the media scanner to index it so it shows in the gallery. Any failure is
-		/// swallowed, so callers get no signal that the save did not happen.
+		/// name, then asks the media scanner to index it so it shows in the gallery. A failure reaches
+		/// the caller, so a save that did not happen is not taken for one.
 		/// </summary>
 		public async Task SaveVideo(string path)
         {
@@ -66,7 +66,7 @@ namespace TelroVel.Droid.Services
 				await Task.Run(() =>
 				{
 					// File.Copy without overwrite throws if a file with the same name is already
-					// in the album, and that exception is swallowed by the catch below.
+					// in the album, and that exception is passed on by the catch below.
 					System.IO.File.Copy(path, newVideoPath); 
 				});
 
@@ -76,6 +76,7 @@ namespace TelroVel.Droid.Services
 			}
 			catch (Exception) 
 			{
+				throw;
 			}
 		}
 
@@ -223,6 +224,12 @@ namespace TelroVel.Droid.Services
 		        // Reached when the copy is cancelled from the popup, before or during the copy.
 		        ModalPopupHelper.HidePopup("ProgressPopupView");
 		        return null;
+	        }
+	        catch (Exception)
+	        {
+		        // A failed copy closes the progress popup too before the error reaches the caller.
+		        ModalPopupHelper.HidePopup("ProgressPopupView");
+		        throw;
 	        }
         }
 
