@@ -45,6 +45,10 @@ namespace TelroVel.Tests
             using (var reader = new StreamReader(device.GetResourceFileStream("readme.txt")))
                 Assert.Equal("TelroVel asset\n", reader.ReadToEnd());
             Assert.Equal(Host.Imei, device.GetIdentifier());
+            var imei = Host.Imei;
+            Host.Imei = null;
+            try { Assert.Null(device.GetIdentifier()); }
+            finally { Host.Imei = imei; }
 
             Assert.False(device.IsPerformBackgroundFetch());
             MainActivity.IsPerformBackgroundFetch = true;

@@ -60,13 +60,13 @@ namespace TelroVel.Droid.Services
 		    try
 		    {
 			    var telephonyManager = (TelephonyManager)Android.App.Application.Context.GetSystemService(Context.TelephonyService);
-			    // On failure the exception message is returned in place of an identifier, so
-			    // callers cannot tell an error string from a real value.
+			    // On failure, for example when an ordinary app may not read it, there is no
+			    // identifier: null, not the error text.
 			    return telephonyManager.Imei;
 		    }
-		    catch (Exception e)
+		    catch (Exception)
 		    {
-			    return e.Message;
+			    return null;
 		    }
 	    }
 

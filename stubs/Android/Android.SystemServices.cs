@@ -75,7 +75,7 @@ namespace Android.Telephony
 {
     public partial class TelephonyManager : Java.Lang.Object
     {
-        public virtual string Imei => Stubs.Host.Imei;
+        public virtual string Imei => Stubs.Host.Imei ?? throw new Java.Lang.SecurityException("getImei: The user does not meet the requirements to access device identifiers.");
     }
 }
 

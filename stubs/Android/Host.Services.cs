@@ -23,6 +23,7 @@ namespace Stubs
         public static bool ActiveNetworkMetered;
         public static bool LocationEnabled = true;
         public static int SdkInt = 34;
+        /// <summary>null: reading it is refused, as for an ordinary app since Android 10.</summary>
         public static string Imei = "358240051111110";
         /// <summary>When false, the volume holding a path can't be found (StorageManager throws).</summary>
         public static bool StorageVolumePresent = true;
