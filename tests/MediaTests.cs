@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -76,6 +77,21 @@ namespace TelroVel.Tests
             Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc), metadata.RecordedOn.Value.ToUniversalTime());
             var thumbnail = Decode(metadata.ThumbnailStream);
             Assert.Equal((320, 240), (thumbnail.Width, thumbnail.Height));
+
+            // A capture frame rate as Android stores it (a float under com.android.capture.fps), read where the decimal mark is a comma.
+            var captured = Clip("captured", 1, "-movflags use_metadata_tags -metadata com.android.capture.fps=ABCD");
+            var bytes = File.ReadAllBytes(captured);
+            int at = bytes.AsSpan().IndexOf("ABCD"u8);
+            if (at >= 0)
+            {
+                bytes[at - 5] = 23;
+                System.Buffers.Binary.BinaryPrimitives.WriteSingleBigEndian(bytes.AsSpan(at), 29.97f);
+                File.WriteAllBytes(captured, bytes);
+            }
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal(29.97f, (await Get<IVideoMetadataGenerator>().GenerateMetadata(captured)).FrameRate, 3); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]

@@ -40,6 +40,7 @@ namespace TelroVel.Droid.Services
                 if (bitmap is not null)
                 {
                     bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, memoryStream);
+                    bitmap.Recycle();
                 }
 
                 // 6. Reset the stream position to the beginning so it can be read by consumers
@@ -80,7 +81,8 @@ namespace TelroVel.Droid.Services
                 }
 
                 // 10. Retrieve video Frame Rate (frames per second)
-                var hasFrameRateSet = float.TryParse(retriever.ExtractMetadata(MetadataKey.CaptureFramerate), out var frameRate);
+                // The retriever writes the number with a dot whatever the device's culture.
+                var hasFrameRateSet = float.TryParse(retriever.ExtractMetadata(MetadataKey.CaptureFramerate), NumberStyles.Float, CultureInfo.InvariantCulture, out var frameRate);
                 if (hasFrameRateSet)
                 {
                     metadata.FrameRate = frameRate;
@@ -172,6 +174,7 @@ namespace TelroVel.Droid.Services
 
             var memoryStream = new MemoryStream();
             bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, memoryStream);
+            bitmap.Recycle();
             memoryStream.Position = 0;
 
             return Task.FromResult<Stream>(memoryStream);

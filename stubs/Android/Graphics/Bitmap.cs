@@ -12,6 +12,8 @@ namespace Android.Graphics
 
         public bool Compress(CompressFormat format, int quality, Stream stream) => SKBitmap.Encode(stream, format.Format, quality);
 
+        public void Recycle() => SKBitmap.Dispose();
+
         protected override void Dispose(bool disposing) => SKBitmap.Dispose();
 
         public sealed class CompressFormat : Java.Lang.Enum
