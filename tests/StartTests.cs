@@ -57,9 +57,8 @@ namespace TelroVel.Tests
 
             var started = Host.StartedServices.Skip(services).Single();
             Assert.Equal(typeof(TelroVel.Droid.Services.TaskManagerService).FullName, started.Component.ClassName);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => CloudSyncManager.LastSync != before, 5000));
             var slept = CloudSyncManager.LastSync;
-            Assert.NotNull(slept);
-            Assert.NotEqual(before, slept);
 
             var result = WorkManager.GetInstance(Android.App.Application.Context).Run("Sync");
             Assert.Equal("Success", result.ToString());

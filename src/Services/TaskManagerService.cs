@@ -21,8 +21,8 @@ namespace TelroVel.Droid.Services
 		{
 			_cts = new CancellationTokenSource();
 
-			// Wait blocks the calling thread, which runs OnStartCommand, until the sync finishes,
-			// so the cancel token cannot stop work already running.
+			// The sync runs on the thread pool, so OnStartCommand returns to the main thread at
+			// once; the cancel token cannot stop work already running.
 			Task.Run(async () =>
 			{
 				try
@@ -33,7 +33,7 @@ namespace TelroVel.Droid.Services
 				{
 					Microsoft.AppCenter.Crashes.Crashes.TrackError(e);
 				}
-			}, _cts.Token).Wait();
+			}, _cts.Token);
 
 			// Sticky asks the system to restart the service after it is killed, which runs the
 			// sync again.
