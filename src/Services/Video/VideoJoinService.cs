@@ -110,6 +110,8 @@ namespace TelroVel.Droid.Services.Video
 			ByteBuffer inputBuffer = null;
 			var bufferInfo = new MediaCodec.BufferInfo();
 			long timeOffsetUs = 0;
+			// The muxer track of each extractor track, by the first clip's track order.
+			var muxerTrackIndices = new Dictionary<int, int>();
 			// Also tells whether the muxer started: Stop throws on a muxer that never started.
 			var firstFileCompleted = false;
 
@@ -179,9 +181,8 @@ namespace TelroVel.Droid.Services.Video
 							if (isVideoOrAudio)
 							{
 								// Muxer track indices follow the order of the first clip's audio
-								// and video tracks; WriteSampleData uses the extractor's track
-								// index, which matches only when all tracks are audio or video.
-								muxer.AddTrack(srcMediaFormat);
+								// and video tracks, so samples are written through this map.
+								muxerTrackIndices[i] = muxer.AddTrack(srcMediaFormat);
 							}
 
 							trackMimeTypes.Add(mimeType);
@@ -245,7 +246,7 @@ namespace TelroVel.Droid.Services.Video
 							: MediaCodecBufferFlags.None;
 
 						extractor.ReadSampleData(inputBuffer, 0);
-						muxer.WriteSampleData(extractor.SampleTrackIndex, inputBuffer, bufferInfo);
+						muxer.WriteSampleData(muxerTrackIndices[extractor.SampleTrackIndex], inputBuffer, bufferInfo);
 						extractor.Advance();
 						// Time in microseconds divided by 1000 times the total in milliseconds
 						// gives a 0 to 1 fraction; for example, 5,000,000 µs of 20,000 ms gives
