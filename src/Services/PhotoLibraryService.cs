@@ -59,10 +59,10 @@ namespace TelroVel.Droid.Services
 					telroVelDir.Mkdirs();
 				}
 
-				// 3. Build the Target Path using System.IO.Path
+				// Build the Target Path using System.IO.Path
 				string newVideoPath = Path.Combine(telroVelDir.AbsolutePath, existingVideoFile.Name);
 				
-				// 4. Perform Copy on Background Thread
+				// Perform Copy on Background Thread
 				await Task.Run(() =>
 				{
 					// File.Copy without overwrite throws if a file with the same name is already
@@ -98,7 +98,7 @@ namespace TelroVel.Droid.Services
                 AssetFileDescriptor assetFileDescriptor = null;
                 String assetDisplayName = null;
 
-                // 1. Await the Activity execution
+                // Await the Activity execution
                 await MainActivity.Instance.StartAsyncActivityAndWaitResult(intent, REQUEST_CHOOSE_VIDEO, resIntent =>
                 {
                      // A null result intent or null Data means the chooser was closed without a
@@ -130,7 +130,7 @@ namespace TelroVel.Droid.Services
                      }
                  });
 
-                // 2. User cancelled or failed
+                // User cancelled or failed
                 if (assetFileDescriptor == null)
 	                return null;
 
@@ -162,7 +162,7 @@ namespace TelroVel.Droid.Services
                 // the whole copy.
                 await ModalPopupHelper.ShowPopup("ProgressPopupView", popup, popup);
 
-                // 3. Copy file in background
+                // Copy file in background
                 await Task.Run(async () => 
                 {
 	                Stream inputStream = null;
@@ -213,10 +213,10 @@ namespace TelroVel.Droid.Services
                     }
                 }, cts.Token);
 
-                // 4. Hide popup
+                // Hide popup
                 ModalPopupHelper.HidePopup("ProgressPopupView");
 
-                // 5. Return Result
+                // Return Result
                 return new VideoTempFileResult(originalFileName, writeToFileName);
 	        }
 	        catch (OperationCanceledException)

@@ -27,7 +27,7 @@ namespace TelroVel.Droid.Services
                 
                 var deviceUuid = storageManager.GetUuidForPath(path);
                 
-                // 3. Query Bytes
+                // Query Bytes
                 return stats.GetFreeBytes(deviceUuid);
             }
             catch (Exception e)

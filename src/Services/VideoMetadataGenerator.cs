@@ -24,16 +24,16 @@ namespace TelroVel.Droid.Services
         {
             return await Task.Run((() =>
             {
-                // 1. Open the video to extract metadata
+                // Open the video to extract metadata
 
                 MediaMetadataRetriever retriever = new MediaMetadataRetriever();
                 retriever.SetDataSource(videoPath);
 
-                // 3. Extract a frame at time 0 (start of the video).
+                // Extract a frame at time 0 (start of the video).
 
                 Bitmap bitmap = retriever.GetFrameAtTime(0);
 
-                // 4. Create a memory stream to hold the generated thumbnail
+                // Create a memory stream to hold the generated thumbnail
                 var memoryStream = new MemoryStream();
 
                 // With no frame at time 0 the thumbnail stream stays empty but is still returned.
@@ -43,7 +43,7 @@ namespace TelroVel.Droid.Services
                     bitmap.Recycle();
                 }
 
-                // 6. Reset the stream position to the beginning so it can be read by consumers
+                // Reset the stream position to the beginning so it can be read by consumers
                 memoryStream.Position = 0;
 
                 var metadata = new VideoMetadata
@@ -51,7 +51,7 @@ namespace TelroVel.Droid.Services
                     ThumbnailStream = memoryStream
                 };
 
-                // 7. Retrieve video duration (milliseconds) and convert to seconds
+                // Retrieve video duration (milliseconds) and convert to seconds
                 var hasDurationSet = int.TryParse(retriever.ExtractMetadata(MetadataKey.Duration), out var durationMilliSeconds);
                 if (hasDurationSet)
                 {
@@ -66,21 +66,21 @@ namespace TelroVel.Droid.Services
                     metadata.Width = width;
                 }
 
-                // 8. Retrieve video height (pixels)
+                // Retrieve video height (pixels)
                 var hasHeightSet = int.TryParse(retriever.ExtractMetadata(MetadataKey.VideoHeight), out var height);
                 if (hasHeightSet)
                 {
                     metadata.Height = height;
                 }
 
-                // 9. Retrieve video rotation (degrees)
+                // Retrieve video rotation (degrees)
                 var hasRotationSet = int.TryParse(retriever.ExtractMetadata(MetadataKey.VideoRotation), out var rotation);
                 if (hasRotationSet)
                 {
                     metadata.Rotation = rotation;
                 }
 
-                // 10. Retrieve video Frame Rate (frames per second)
+                // Retrieve video Frame Rate (frames per second)
                 // The retriever writes the number with a dot whatever the device's culture.
                 var hasFrameRateSet = float.TryParse(retriever.ExtractMetadata(MetadataKey.CaptureFramerate), NumberStyles.Float, CultureInfo.InvariantCulture, out var frameRate);
                 if (hasFrameRateSet)
@@ -88,7 +88,7 @@ namespace TelroVel.Droid.Services
                     metadata.FrameRate = frameRate;
                 }
 
-                // 10. Retrieve video Date (recorded on)
+                // Retrieve video Date (recorded on)
                 var dateString = retriever.ExtractMetadata(MetadataKey.Date);
                 if (!string.IsNullOrEmpty(dateString))
                 {
@@ -104,7 +104,7 @@ namespace TelroVel.Droid.Services
                         metadata.RecordedOn = date;
                 }
 
-                // 7. Generic fallback for Frame Rate using total frame count if exact FPS metadata is missing
+                // Generic fallback for Frame Rate using total frame count if exact FPS metadata is missing
                 if (metadata.FrameRate <= 0 && metadata.Duration > 0)
                 {
                     // For example, 1500 frames over 25 seconds gives 60 frames per second. This
@@ -117,13 +117,13 @@ namespace TelroVel.Droid.Services
                     }
                 }
 
-                // 11. Swap Width and Height if the video is rotated by 90 or 270 degrees
+                // Swap Width and Height if the video is rotated by 90 or 270 degrees
                 if (metadata.Rotation % 180 != 0)
                 {
                     (metadata.Width, metadata.Height) = (metadata.Height, metadata.Width);
                 }
 
-                // 12. Release the MediaMetadataRetriever resources
+                // Release the MediaMetadataRetriever resources
                 retriever.Close();
                 // The retriever is released only on the success path; an exception thrown above
                 // leaves it open.
