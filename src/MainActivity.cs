@@ -36,7 +36,7 @@ namespace TelroVel.Droid
             private set;
         }
 
-        public const int REQUESTCOODE_MEDIAPICKER = 1001;
+        public const int REQUESTCODE_MEDIAPICKER = 1001;
 
         public static bool IsPerformBackgroundFetch = true;
 
@@ -141,19 +141,15 @@ namespace TelroVel.Droid
 
             // Screen height in pixels minus the status bar pixels and the action bar value
             // computed above.
-            int usableViewHeight = (int)(this.Resources.DisplayMetrics.HeightPixels) - statusBarHeight - actionBarSize;
+            int usableViewHeight = this.Resources.DisplayMetrics.HeightPixels - statusBarHeight - actionBarSize;
 
             // A link the app was launched with; HandleURL runs only when the extra is present and
             // not empty, after the Forms app is loaded.
             string url = Intent.GetStringExtra("LaunchUri");
-            if (url is null)
-                url = null;
 
-            string URI = url;
-
-            if (!string.IsNullOrEmpty(URI))
+            if (!string.IsNullOrEmpty(url))
             {
-                await (Xamarin.Forms.Application.Current as App).HandleURL(new Uri(URI));
+                await (Xamarin.Forms.Application.Current as App).HandleURL(new Uri(url));
             }
             
             
