@@ -158,8 +158,7 @@ namespace TelroVel.Droid.CustomRenderers.Camera
             RecordingFileName = LocalStorage.GetSessionVideoTemporaryCameraRecordingFileName("mp4");
             Java.IO.File file = new Java.IO.File(RecordingFileName);
 
-            FileOutputOptions outputOptions;
-            outputOptions = new FileOutputOptions.Builder(file).Build();
+            FileOutputOptions outputOptions = new FileOutputOptions.Builder(file).Build();
 
             ContentValues contentValues = new ContentValues();
             contentValues.Put(MediaColumns.DisplayName, $"Telrovel_Recording_{DateTime.Now.Ticks}.mp4");
@@ -264,7 +263,6 @@ namespace TelroVel.Droid.CustomRenderers.Camera
 
             var cameraManager = (Android.Hardware.Camera2.CameraManager)Context.GetSystemService(Context.CameraService);
 
-            var selectedQuality = this.selectedQuality;
             Quality quality = GetAndroidQuality(selectedQuality.Resolution);
             QualitySelector qualitySelector = QualitySelector.From(quality);
 
@@ -277,8 +275,7 @@ namespace TelroVel.Droid.CustomRenderers.Camera
             // Setting DimensionRatio alone does not relayout; assigning a copy of the parameters
             // to the view makes ConstraintLayout apply the new ratio.
             layoutParams.DimensionRatio = GetAspectRatioString(_orientation == global::Android.Content.Res.Orientation.Portrait);
-            ConstraintLayout.LayoutParams DimensionRatio = new ConstraintLayout.LayoutParams(layoutParams);
-            _previewView.LayoutParameters = DimensionRatio;
+            _previewView.LayoutParameters = new ConstraintLayout.LayoutParams(layoutParams);
 
             preview = new Preview.Builder()
                     .SetResolutionSelector(
@@ -427,8 +424,7 @@ namespace TelroVel.Droid.CustomRenderers.Camera
 
                     List<Quality> filteredQualities = supportedQualities.Where(quality => desiredQualities.Contains(quality)).ToList();
 
-                    var control = AndroidX.Camera.Camera2.InterOp.Camera2CameraInfo.From(info).GetCameraCharacteristic(CameraCharacteristics.ScalerStreamConfigurationMap);
-                    StreamConfigurationMap map = (StreamConfigurationMap)control;
+                    StreamConfigurationMap map = (StreamConfigurationMap)AndroidX.Camera.Camera2.InterOp.Camera2CameraInfo.From(info).GetCameraCharacteristic(CameraCharacteristics.ScalerStreamConfigurationMap);
                     // Sorted by upper and then lower bound, both descending, so the first match
                     // for each upper value has the widest-reaching lower bound; for example,
                     // [30,30] comes before [15,30].
@@ -464,8 +460,8 @@ namespace TelroVel.Droid.CustomRenderers.Camera
                             Size resSize = GetResolutionSize(quality);
                             // The minimum frame duration is in nanoseconds; 16,666,666 ns gives
                             // 0.0167 s, so resultingFps below is 60.
-                            double fps = (double)map.GetOutputMinFrameDuration(Java.Lang.Class.FromType(typeof(SurfaceTexture)), resSize) / (double)1e+09;
-                            int resultingFps = (int)(fps > 0.0 ? 1.0 / fps : 0.0);
+                            double frameDuration = map.GetOutputMinFrameDuration(Java.Lang.Class.FromType(typeof(SurfaceTexture)), resSize) / 1e+09;
+                            int resultingFps = (int)(frameDuration > 0.0 ? 1.0 / frameDuration : 0.0);
                             // A quality is offered only at the frame-rate ranges it reaches.
                             foreach (Android.Util.Range? fpsRangeItem in desiredFps)
                             {
@@ -569,8 +565,7 @@ namespace TelroVel.Droid.CustomRenderers.Camera
                 {
                     ConstraintLayout.LayoutParams layoutParams = (ConstraintLayout.LayoutParams)_previewView.LayoutParameters;
                     layoutParams.DimensionRatio = GetAspectRatioString(_orientation == global::Android.Content.Res.Orientation.Portrait);
-                    ConstraintLayout.LayoutParams DimensionRatio = new ConstraintLayout.LayoutParams(layoutParams);
-                    _previewView.LayoutParameters = DimensionRatio;
+                    _previewView.LayoutParameters = new ConstraintLayout.LayoutParams(layoutParams);
                 }
             }
         }

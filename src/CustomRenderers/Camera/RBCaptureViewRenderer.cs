@@ -24,7 +24,7 @@ namespace TelroVel.Droid.CustomRenderers.Camera
         {
             // Requires the context to be MainActivity, a FragmentActivity; any other context fails
             // the cast.
-            fragmentManager = ((FragmentActivity)(MainActivity)context).SupportFragmentManager;
+            fragmentManager = ((MainActivity)context).SupportFragmentManager;
         }
 
         protected override void OnElementChanged(ElementChangedEventArgs<TelroVel.Views.Video.RBCaptureView> e)
