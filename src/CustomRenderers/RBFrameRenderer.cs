@@ -72,11 +72,10 @@ namespace TelroVel.Droid.CustomRenderers
                 switch (frameElement.CornerType)
                 {
                     case CornerRadiusType.Regular:
-                        float radValue = radius1;
-                        rightBottomRadius = radValue;
-                        rightTopRadius = radValue;
-                        leftTopRadius = radValue;
-                        leftBottomRadius = radValue;
+                        rightBottomRadius = radius1;
+                        rightTopRadius = radius1;
+                        leftTopRadius = radius1;
+                        leftBottomRadius = radius1;
                         break;
                     case CornerRadiusType.Horizontal:
                         leftBottomRadius = leftTopRadius = radius1;
@@ -89,8 +88,8 @@ namespace TelroVel.Droid.CustomRenderers
                 }
                 // SetCornerRadii takes eight values, an x and y radius per corner from top-left
                 // clockwise; each corner gets its value twice so it is rounded evenly.
-                float[] arr = { leftTopRadius, leftTopRadius, rightTopRadius, rightTopRadius, rightBottomRadius, rightBottomRadius, leftBottomRadius, leftBottomRadius };
-                shape.SetCornerRadii(arr);
+                float[] cornerRadii = { leftTopRadius, leftTopRadius, rightTopRadius, rightTopRadius, rightBottomRadius, rightBottomRadius, leftBottomRadius, leftBottomRadius };
+                shape.SetCornerRadii(cornerRadii);
             }
             this.Background = background;
         }

@@ -19,8 +19,7 @@ namespace TelroVel.Droid.Effects
             // the effect does nothing there.
             try
             {
-                var button = Control as Android.Widget.Button;
-                ((TextView)button).SetAllCaps(false);
+                (Control as Android.Widget.Button).SetAllCaps(false);
             }
             catch (Exception)
             {

@@ -30,8 +30,8 @@ namespace TelroVel.Droid.Gestures
 
         public double ToPlatformPixels(double dip)
         {
-            float val = Application.Context.Resources.DisplayMetrics.Density;
-            return dip * val;
+            float density = Application.Context.Resources.DisplayMetrics.Density;
+            return dip * density;
         }
 
         /// <summary>
@@ -39,9 +39,9 @@ namespace TelroVel.Droid.Gestures
         /// </summary>
         public double FromPlatformPixels(double px)
         {
-            float val = Application.Context.Resources.DisplayMetrics.Density;
+            float density = Application.Context.Resources.DisplayMetrics.Density;
 
-            return px / val;
+            return px / density;
         }
     }
 }

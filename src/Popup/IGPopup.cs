@@ -291,8 +291,8 @@ namespace TelroVel.Droid.Popup
 
             popup.IsDismissing += Popup_IsDismissing;
 
-            this.popup.Width = (int)ViewGroup.LayoutParams.WrapContent;
-            this.popup.Height = (int)ViewGroup.LayoutParams.WrapContent;
+            this.popup.Width = ViewGroup.LayoutParams.WrapContent;
+            this.popup.Height = ViewGroup.LayoutParams.WrapContent;
 
             // A background drawable is set so the window has a transparent backdrop behind the
             // content.

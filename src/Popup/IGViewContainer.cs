@@ -165,12 +165,10 @@ namespace TelroVel.Droid.Popup
                 }
 
                 var measure = renderer.Element.Measure(Double.PositiveInfinity, this.Context.FromPixels(heightSize), Xamarin.Forms.MeasureFlags.IncludeMargins);
-                var r = measure.Request.Height;
-                return (int)this.Context.ToPixels(r);
+                return (int)this.Context.ToPixels(measure.Request.Height);
             }
 
-            var height = (int)this.Context.ToPixels(renderer.Element.Height);
-            return height;
+            return (int)this.Context.ToPixels(renderer.Element.Height);
         }
 
         /// <summary>
@@ -192,8 +190,7 @@ namespace TelroVel.Droid.Popup
                 return (int)this.Context.ToPixels(w);
             }
 
-            var width = (int)this.Context.ToPixels(renderer.Element.Width);
-            return width;
+            return (int)this.Context.ToPixels(renderer.Element.Width);
         }
 
         protected override void OnSizeChanged(int w, int h, int oldw, int oldh)

@@ -24,8 +24,8 @@ namespace TelroVel.Droid.Popup
                 return null;
             }
 
-            var nativeView = Platform.GetRenderer(element);
-            var androidView = nativeView?.View;
+            var renderer = Platform.GetRenderer(element);
+            var androidView = renderer?.View;
             if (androidView == null)
             {
                 return null;
