@@ -126,7 +126,7 @@ namespace TelroVel.Droid.Services
 		    {
 			    // API 28 added LocationManager.IsLocationEnabled; older versions read the secure
 			    // location mode setting, where 0 means off.
-			    if ((int)Build.VERSION.SdkInt >= 28)
+			    if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
 			    {
 				    var locationManager = (LocationManager)Android.App.Application.Context.GetSystemService(
 					    Context.LocationService);

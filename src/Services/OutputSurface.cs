@@ -303,7 +303,7 @@ namespace Telrovel.Droid.Services
         /// <summary>
         /// Each vertex is 5 floats of 4 bytes: 3 position and 2 texture, so the stride is 20 bytes.
         /// </summary>
-        static int TRIANGLE_VERTICES_DATA_STRIDE_BYTES = 5*4;
+        static int TRIANGLE_VERTICES_DATA_STRIDE_BYTES = 5 * FLOAT_BSIZE;
         static int TRIANGLE_VERTICES_DATA_POS_OFFSET = 0;
         /// <summary>
         /// Counted in floats, not bytes, because it is used as a FloatBuffer position: float 3 is

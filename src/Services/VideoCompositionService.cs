@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using Android.Content.Res;
 using Android.Media;
+using Android.Opengl;
 using Android.OS;
 using Telrovel.Droid.Services;
 using TelroVel.Services.Video;
@@ -20,10 +21,6 @@ namespace Telrovel.Droid.Services {
 	/// so each callback tells them apart by comparing the codec.
 	/// </summary>
 	public class VideoCompositionService : MediaCodec.Callback, IVideoCompostionService {
-		// GL_TEXTURE_2D and GL_RGBA8.
-		const uint GlTexture2D = 0x0DE1;
-		const uint GlRgba8 = 0x8058;
-
 		// Member variables for all the objects needed to decode/encode video.
 
 		MediaExtractor Extractor;
@@ -157,7 +154,7 @@ namespace Telrovel.Droid.Services {
 			if (codec == InputVideoDecoder) {
 				DrainFromDecoderProcessAndLoadIntoEncoder(bufferId, info);
 			} else {
-				DraingFromEncoderToMuxer(bufferId, info);
+				DrainFromEncoderToMuxer(bufferId, info);
 			}
 		}
 
@@ -450,7 +447,7 @@ namespace Telrovel.Droid.Services {
 				InputVideoDecoderSurface = new OutputSurface(VideoWidth, VideoHeight);
 
 				InputVideoDecoder.SetCallback(this, RunThreadHandler);
-				InputVideoDecoder.Configure(InputVideoFormat, InputVideoDecoderSurface.Surface, null, (MediaCodecConfigFlags) 0);
+				InputVideoDecoder.Configure(InputVideoFormat, InputVideoDecoderSurface.Surface, null, MediaCodecConfigFlags.None);
 				InputVideoDecoder.Start();
 			} catch (MediaCodec.CodecException ex) {
 				throw ex;
@@ -469,7 +466,7 @@ namespace Telrovel.Droid.Services {
 			if (cancellationToken.IsCancellationRequested) {
 				// On cancellation the decoder gets an empty end-of-stream buffer instead of more
 				// data, so the end-of-stream still travels decoder -> encoder -> muxer and the
-				// looper quits through the normal path in DraingFromEncoderToMuxer.
+				// looper quits through the normal path in DrainFromEncoderToMuxer.
 				var correctedSampleTime = Extractor.SampleTime - (long) Math.Round(this.ExportStartTime * 1_000_000);
 				InputVideoDecoder.QueueInputBuffer(availableBufferId, 0, 0, correctedSampleTime, MediaCodecBufferFlags.EndOfStream);
 				isDecoderInputDone = true;
@@ -601,7 +598,7 @@ namespace Telrovel.Droid.Services {
 		/// </summary>
 		/// <param name="encoderBufferId">Buffer identifier.</param>
 		/// <param name="bufferInfo">Buffer info.</param>
-		public void DraingFromEncoderToMuxer(int encoderBufferId, MediaCodec.BufferInfo bufferInfo) {
+		public void DrainFromEncoderToMuxer(int encoderBufferId, MediaCodec.BufferInfo bufferInfo) {
 			if (isEncoderOutputDone) {
 				return;
 			}
@@ -774,7 +771,7 @@ namespace Telrovel.Droid.Services {
 				overlaySurfaceGrContext = GRContext.CreateGl(overlaySurfaceGlInterface);
 
 				// Describe the overlay texture of the decoder surface's renderer, so a surface can be created from the same backend texture.
-				GRGlTextureInfo glInfo = new GRGlTextureInfo(GlTexture2D, (uint) InputVideoDecoderSurface.Renderer.OverlayTextureId, GlRgba8);
+				GRGlTextureInfo glInfo = new GRGlTextureInfo((uint) GLES20.GlTexture2d, (uint) InputVideoDecoderSurface.Renderer.OverlayTextureId, (uint) GLES30.GlRgba8);
 
 				using GRBackendTexture tex = new GRBackendTexture(VideoWidth, VideoHeight, false, glInfo);
 				if (!tex.IsValid) {

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { }
+    public enum BuildVersionCodes { P = 28 }
 
     public partial class Build : Java.Lang.Object
     {

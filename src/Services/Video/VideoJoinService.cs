@@ -41,7 +41,7 @@ namespace TelroVel.Droid.Services.Video
 			var trackDurations = new List<float>();
 			MediaExtractor extractor = null;
 			var firstTrackSet = false;
-			var videoWitdth = -1;
+			var videoWidth = -1;
 			var videoHeight = -1;
 
 			foreach (var srcFilePath in srcFilePaths)
@@ -68,7 +68,7 @@ namespace TelroVel.Droid.Services.Video
 
 						if (mimeType.StartsWith("video/"))
 						{
-							videoWitdth = srcMediaFormat.GetInteger(MediaFormat.KeyWidth);
+							videoWidth = srcMediaFormat.GetInteger(MediaFormat.KeyWidth);
 							videoHeight = srcMediaFormat.GetInteger(MediaFormat.KeyHeight);
 						}
 					}
@@ -81,7 +81,7 @@ namespace TelroVel.Droid.Services.Video
 
 						if (mimeType.StartsWith("video/"))
 						{
-							if (videoWitdth != srcMediaFormat.GetInteger(MediaFormat.KeyWidth) ||
+							if (videoWidth != srcMediaFormat.GetInteger(MediaFormat.KeyWidth) ||
 							    videoHeight != srcMediaFormat.GetInteger(MediaFormat.KeyHeight))
 							{
 								return false;
@@ -117,8 +117,7 @@ namespace TelroVel.Droid.Services.Video
 
 			try
 			{
-				float totalDuration;
-				totalDuration = 0;
+				float totalDuration = 0;
 
 				int videoWidth = 0, videoHeight = 0;
 

@@ -11,7 +11,7 @@ namespace Android.Media
 {
     public enum MediaCodecListKind { RegularCodecs = 0 }
     public enum MediaCodecCapabilities { Formatsurface = 0x7F000789 }
-    [Flags] public enum MediaCodecConfigFlags { Encode = 1 }
+    [Flags] public enum MediaCodecConfigFlags { None = 0, Encode = 1 }
     public sealed class MediaCrypto : Java.Lang.Object { }
 
     public sealed class MediaCodecList : Java.Lang.Object
