@@ -45,39 +45,32 @@ namespace TelroVel.Droid.Services
 		/// </summary>
 		public async Task SaveVideo(string path)
         {
-			try
+			var existingVideoFile = new Java.IO.File(path);
+			
+			var externalFilesDir = Environment.GetExternalStoragePublicDirectory(Environment.DirectoryMovies);
+			
+			var telroVelDir = new Java.IO.File(externalFilesDir, TelrovelAlbumName);
+			// Mkdirs creates missing parent folders too; the album folder is created on first
+			// save.
+			if (!telroVelDir.Exists())
 			{
-				var existingVideoFile = new Java.IO.File(path);
-				
-				var externalFilesDir = Environment.GetExternalStoragePublicDirectory(Environment.DirectoryMovies);
-				
-				var telroVelDir = new Java.IO.File(externalFilesDir, TelrovelAlbumName);
-				// Mkdirs creates missing parent folders too; the album folder is created on first
-				// save.
-				if (!telroVelDir.Exists())
-				{
-					telroVelDir.Mkdirs();
-				}
-
-				// Build the Target Path using System.IO.Path
-				string newVideoPath = Path.Combine(telroVelDir.AbsolutePath, existingVideoFile.Name);
-				
-				// Perform Copy on Background Thread
-				await Task.Run(() =>
-				{
-					// File.Copy without overwrite throws if a file with the same name is already
-					// in the album, and that exception is passed on by the catch below.
-					System.IO.File.Copy(path, newVideoPath); 
-				});
-
-				// Without the scan the copied file exists on disk but may not appear in gallery
-				// apps until the next system scan.
-				MediaScannerConnection.ScanFile(Application.Context, new[] { newVideoPath }, new[] { "video/*" }, null);
+				telroVelDir.Mkdirs();
 			}
-			catch (Exception) 
+
+			// Build the Target Path using System.IO.Path
+			string newVideoPath = Path.Combine(telroVelDir.AbsolutePath, existingVideoFile.Name);
+			
+			// Perform Copy on Background Thread
+			await Task.Run(() =>
 			{
-				throw;
-			}
+				// File.Copy without overwrite throws if a file with the same name is already
+				// in the album, and that exception reaches the caller.
+				System.IO.File.Copy(path, newVideoPath); 
+			});
+
+			// Without the scan the copied file exists on disk but may not appear in gallery
+			// apps until the next system scan.
+			MediaScannerConnection.ScanFile(Application.Context, new[] { newVideoPath }, new[] { "video/*" }, null);
 		}
 
         /// <summary>
