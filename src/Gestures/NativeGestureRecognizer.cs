@@ -67,11 +67,11 @@ namespace TelroVel.Droid.Gestures
         {
             if (newRenderer != null)
             {
-                var r = (IVisualElementRenderer)newRenderer;
+                var renderer = (IVisualElementRenderer)newRenderer;
                 // The old native view is let go, so it no longer reports touches here.
                 if (this.nativeView != null)
                     this.nativeView.Touch -= NativeView_Touch;
-                this.nativeView = r.View;
+                this.nativeView = renderer.View;
                 nativeView.Touch += NativeView_Touch;
             }
         }

@@ -789,8 +789,7 @@ namespace Telrovel.Droid.Services {
 				if (Math.Abs(InputVideoRotation) % 180 > 0) {
 					// Translate bitmap origin (0,0) coordinates when it's rotated by 90/270 degrees so rotated bitmap (on Y = 0) will be drawn.
 					var offset = (VideoWidth - VideoHeight) / 2f;
-					var offsetNeg = -offset;
-					overlaySurface.Canvas.Translate(new SKPoint(offset, offsetNeg));
+					overlaySurface.Canvas.Translate(new SKPoint(offset, -offset));
 				}
 			}
 			return overlaySurface;
